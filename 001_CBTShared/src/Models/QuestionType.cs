@@ -1,0 +1,8 @@
+namespace CBT.Shared.Models;
+
+public enum QuestionType
+{
+    MultipleChoice = 1,
+    TrueFalse = 2,
+    ShortAnswer = 3
+}

@@ -1,0 +1,10 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace CBT.Admin.ViewModels;
+
+public partial class VirtualClassManageViewModel : ObservableObject
+{
+    public VirtualClassManageViewModel()
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace CBT.Admin.Views
+{
+    public enum DialogIcon
+    {
+        Info,
+        Warning,
+        Error
+    }
+}
