@@ -1,4 +1,4 @@
-using CBT.Shared.Enums;
+using CBT.Shared.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;

@@ -4,5 +4,9 @@ public enum ExamMode
 {
     Local = 1,
     Online = 2,
-    Both = 3
+    Both = 3,
+    AllQuestions = Both,
+    Standard = Local,
+    Practice = Online,
+    Simulation = Both
 }

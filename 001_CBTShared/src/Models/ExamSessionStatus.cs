@@ -6,5 +6,6 @@ public enum ExamSessionStatus
     InProgress = 1,
     Completed = 2,
     Submitted = 3,
-    Terminated = 4
+    Terminated = 4,
+    Graded = 5
 }

@@ -4,5 +4,7 @@ public enum QuestionType
 {
     MultipleChoice = 1,
     TrueFalse = 2,
-    ShortAnswer = 3
+    ShortAnswer = 3,
+    Essay = ShortAnswer,
+    FillInTheBlank = ShortAnswer
 }

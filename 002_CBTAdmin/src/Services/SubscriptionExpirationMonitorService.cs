@@ -2,7 +2,6 @@ using Serilog;
 using CBT.Admin.Services;
 using CBT.Data.UnitOfWork;
 using CBT.Shared.Models;
-using CBT.Shared.Enums;
 using AdminModels = CBT.Shared.Models;
 
 namespace CBT.Admin.Services

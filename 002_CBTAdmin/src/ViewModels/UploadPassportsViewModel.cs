@@ -140,7 +140,7 @@ public partial class UploadPassportsViewModel : ObservableObject
             }
             
             // Get all candidates from database
-            var candidates = (await _unitOfWork.Users.FindAsync(u => u.Role == CBT.Shared.Enums.UserRole.Candidate))
+            var candidates = (await _unitOfWork.Users.FindAsync(u => u.Role == CBT.Shared.Models.UserRole.Candidate))
                 .ToList();
             
             // Create a dictionary for faster lookup (case-insensitive)
