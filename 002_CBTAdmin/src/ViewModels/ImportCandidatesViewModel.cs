@@ -236,10 +236,10 @@ public partial class ImportCandidatesViewModel : ObservableObject
             if (_subscriptionAccountService != null && validCandidates.Count > 0)
             {
                 var canAdd = await _subscriptionAccountService.CanAddCandidatesAsync(validCandidates.Count);
-                if (!canAdd.CanAdd)
+                if (!canAdd.IsAllowed)
                 {
-                    _toastService?.ShowError(canAdd.Reason, 5);
-                    MessageBox.Show(canAdd.Reason, "Candidate Limit Exceeded", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    _toastService?.ShowError(canAdd.Message, 5);
+                    MessageBox.Show(canAdd.Message, "Candidate Limit Exceeded", MessageBoxButton.OK, MessageBoxImage.Warning);
                     IsImporting = false;
                     return;
                 }
