@@ -1,0 +1,6 @@
+namespace CBT.Shared.DTOs;
+
+public class DeviceHeartbeatRequest
+{
+    public string? DeviceId { get; set; }
+}
