@@ -77,7 +77,7 @@ namespace CBT.Admin.Server
 
         // SignalR
         services.AddSingleton<DeviceConnectionManager>();
-        services.AddSignalR();
+        services.AddSignalR(options => options.MaximumReceiveMessageSize = 1024 * 1024); // webcam frames (640x480 JPEG)
 
         // Controllers
         services.AddControllers();

@@ -74,7 +74,7 @@ namespace CBT.Admin.Services
             return Task.FromResult<IEnumerable<QuestionDto>>(questions);
         }
 
-        public async Task<ExamSessionStateDto> StartExamSessionAsync(int examId, int studentId, string clientIp, string machineName)
+        public async Task<ExamSessionStateDto> StartExamSessionAsync(int examId, int studentId, string? clientIp, string? machineName)
         {
             var questions = (await GetExamQuestionsAsync(examId, true)).ToList();
             

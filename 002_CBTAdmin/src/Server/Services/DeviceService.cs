@@ -182,7 +182,7 @@ namespace CBT.Admin.Server.Services
                     d => d.UserId == userId
                          && d.IsActive
                          && (string.IsNullOrWhiteSpace(excludeDeviceId) ||
-                             !string.Equals(d.DeviceId, excludeDeviceId, StringComparison.OrdinalIgnoreCase)));
+                             d.DeviceId.ToLower() != excludeDeviceId.ToLower()));
 
                 foreach (var device in existingDevices)
                 {

@@ -11,7 +11,7 @@ public interface IExamService
     Task<bool> UpdateExamAsync(Exam exam);
     Task<bool> DeleteExamAsync(int examId);
     Task<IEnumerable<QuestionDto>> GetExamQuestionsAsync(int examId, bool shuffle = false);
-    Task<ExamSessionStateDto?> StartExamSessionAsync(int examId, int studentId, string clientIp, string machineName);
+    Task<ExamSessionStateDto> StartExamSessionAsync(int examId, int studentId, string? clientIp, string? machineName);
     Task<bool> SubmitAnswerAsync(SubmitAnswerRequest request);
     Task<ExamResultDto?> FinishExamAsync(int sessionId);
     Task<IEnumerable<ExamSession>> GetActiveSessionsAsync();
