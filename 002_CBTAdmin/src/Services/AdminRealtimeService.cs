@@ -13,7 +13,7 @@ public class AdminRealtimeService : IAdminRealtimeService, IAsyncDisposable
     private HubConnection? _connection;
 
     public event EventHandler<DeviceStatusDto>? DeviceStatusChanged;
-    public event EventHandler<(string DeviceId, byte[] Frame)>? WebcamFrameReceived;
+    public event EventHandler<(string deviceId, byte[] frameData)>? WebcamFrameReceived;
     public event EventHandler<string>? WebcamStreamStopped;
 
     public bool IsConnected => _connection is { State: HubConnectionState.Connected };

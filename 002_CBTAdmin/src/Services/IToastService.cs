@@ -5,10 +5,12 @@ namespace CBT.Admin.Services
     /// </summary>
     public interface IToastService
     {
-        void ShowSuccess(string message, int autoCloseSeconds = 3);
-        void ShowError(string message, int autoCloseSeconds = 5);
-        void ShowWarning(string message, int autoCloseSeconds = 4);
-        void ShowInfo(string message, int autoCloseSeconds = 3);
+        void ShowSuccess(string message, int duration = 3);
+        void ShowError(string message, int duration = 5);
+        void ShowWarning(string message, int duration = 4);
+        void ShowInfo(string message, int duration = 3);
+        void ShowSuccess(string message, long durationSeconds) => ShowSuccess(message, (int)durationSeconds);
+        void ShowError(string message, long durationSeconds) => ShowError(message, (int)durationSeconds);
     }
 }
 

@@ -6,27 +6,6 @@ using AdminModels = CBT.Shared.Models;
 
 namespace CBT.Admin.Services
 {
-    /// <summary>
-    /// Service that monitors subscription expiration and handles expired/expiring subscriptions
-    /// </summary>
-    public interface ISubscriptionExpirationMonitorService
-    {
-        /// <summary>
-        /// Start the expiration monitor
-        /// </summary>
-        void Start();
-
-        /// <summary>
-        /// Stop the expiration monitor
-        /// </summary>
-        void Stop();
-
-        /// <summary>
-        /// Manually trigger a check for expiring subscriptions
-        /// </summary>
-        Task CheckExpirationAsync();
-    }
-
     public class SubscriptionExpirationMonitorService : ISubscriptionExpirationMonitorService
     {
         private readonly ISubscriptionStatusService _statusService;
