@@ -4,6 +4,7 @@ using System.Text.Json;
 using CBT.Data.UnitOfWork;
 using CBT.Shared.Models;
 using CBT.Shared.Services;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Serilog;
 
@@ -19,7 +20,7 @@ public class SubscriptionAccountService : ISubscriptionAccountService, ICandidat
     private const string TrialEmail = "trial@teltedorcbt.local";
     private const string TrialPlanName = "Free Trial";
 
-    private IUnitOfWork? _unitOfWork;
+    private readonly IUnitOfWork? _unitOfWork;
     private readonly IConfiguration _configuration;
     private readonly HttpClient _httpClient;
     private readonly IServiceProvider? _serviceProvider;
@@ -46,13 +47,10 @@ public class SubscriptionAccountService : ISubscriptionAccountService, ICandidat
     }
 
     /// <summary>
-    /// Gets the UnitOfWork, resolving it lazily if necessary
+    /// Gets the UnitOfWork given, else a new one (own DbContext) per operation from the service provider
     /// </summary>
-    private IUnitOfWork? GetUnitOfWork()
-    {
-        _unitOfWork ??= _serviceProvider?.GetService(typeof(IUnitOfWork)) as IUnitOfWork;
-        return _unitOfWork;
-    }
+    private IUnitOfWork? GetUnitOfWork() =>
+        _unitOfWork ?? _serviceProvider?.GetService(typeof(IUnitOfWork)) as IUnitOfWork;
 
     private string CloudUrl(string path) => $"{(_configuration["CloudApiSettings:BaseUrl"] ?? "").TrimEnd('/')}/{path}";
 
@@ -154,11 +152,7 @@ public class SubscriptionAccountService : ISubscriptionAccountService, ICandidat
         {
             return;
         }
-        foreach (var account in await unitOfWork.SubscriptionAccounts.GetAllAsync())
-        {
-            unitOfWork.SubscriptionAccounts.Remove(account);
-        }
-        await unitOfWork.SaveChangesAsync();
+        await unitOfWork.Context.Set<SubscriptionAccount>().ExecuteDeleteAsync();
         Log.Information("Subscription account logged out");
     }
 
