@@ -40,8 +40,24 @@ public class Repository<T> : IRepository<T> where T : class
     {
         // An entity added but not yet saved stays Added
         if (_context.Entry(entity).State != EntityState.Added)
+        {
+            DetachOtherInstance(entity);
             _set.Update(entity);
+        }
     }
 
-    public void Remove(T entity) => _set.Remove(entity);
+    public void Remove(T entity)
+    {
+        DetachOtherInstance(entity);
+        _set.Remove(entity);
+    }
+
+    // A page re-reads (no-tracking) what an earlier Update/Remove left tracked: the older instance gives way
+    private void DetachOtherInstance(T entity)
+    {
+        var key = _context.Entry(entity).Metadata.FindPrimaryKey()!;
+        var tracked = _set.Local.FindEntryUntyped(key.Properties.Select(p => _context.Entry(entity).Property(p.Name).CurrentValue));
+        if (tracked != null && !ReferenceEquals(tracked.Entity, entity))
+            tracked.State = EntityState.Detached;
+    }
 }
