@@ -611,6 +611,7 @@ public partial class App : Application
                         
                         Log.Information("MainWindow instance created, showing window...");
                         mainWindow.Show();
+                        MainWindow = mainWindow;
                         
                         Log.Information("MainWindow.Show() called successfully");
                         
