@@ -892,23 +892,7 @@ namespace CBT.Admin.Views
         /// </summary>
         private void SnackbarCloseButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button closeButton)
-            {
-                // Find the Snackbar through visual tree navigation
-                // Structure: Grid -> Border (SnackbarMessage) -> ContentPresenter -> Snackbar
-                if (closeButton.Parent is Grid contentGrid)
-                {
-                    if (contentGrid.Parent is Border snackbarMessageBorder)
-                    {
-                        if (snackbarMessageBorder.Parent is ContentPresenter contentPresenter)
-                        {
-                            // ContentPresenter's parent should be the Snackbar
-                            // But we already have the Snackbar as MainSnackbar, so use that
-                            MainSnackbar?.MessageQueue?.Clear();
-                        }
-                    }
-                }
-            }
+            MainSnackbar?.MessageQueue?.Clear();
         }
 
         /// <summary>
