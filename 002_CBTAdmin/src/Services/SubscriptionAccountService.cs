@@ -113,26 +113,9 @@ public class SubscriptionAccountService : ISubscriptionAccountService, ICandidat
         {
             throw new HttpRequestException($"API validation failed (422): {content}");
         }
-        if (!response.IsSuccessStatusCode)
-        {
-            Log.Warning("Subscription login refused by the server ({StatusCode}) for {Email}", response.StatusCode, email);
-            return false;
-        }
-
-        using var json = JsonDocument.Parse(content);
-        var account = json.RootElement.TryGetProperty("data", out var data) ? data.Deserialize<SubscriptionAccount>(JsonOptions) : null;
-        if (account?.PlanName == null)
-        {
-            throw new HttpRequestException("Login succeeded but subscription details were not returned by the server.");
-        }
-
-        await LogoutAsync();
-        var unitOfWork = GetUnitOfWork()!;
-        account.Id = 0;
-        await unitOfWork.SubscriptionAccounts.AddAsync(account);
-        await unitOfWork.SaveChangesAsync();
-        Log.Information("Subscription account {AccountId} logged in", account.AccountId);
-        return true;
+        // No account is taken from the server's answer: no setting (BaseUrl) may stand in for the licence check
+        Log.Warning("Subscription login refused by the server ({StatusCode}) for {Email}", response.StatusCode, email);
+        return false;
     }
 
     public async Task<SubscriptionAccount?> GetCurrentAccountAsync()
