@@ -127,7 +127,8 @@ public partial class CandidateDialogViewModel : ObservableObject
                     s.StudentId == studentId && 
                     (s.Status == CBT.Shared.Models.ExamSessionStatus.InProgress || 
                      s.Status == CBT.Shared.Models.ExamSessionStatus.Submitted || 
-                     s.Status == CBT.Shared.Models.ExamSessionStatus.Completed));
+                     s.Status == CBT.Shared.Models.ExamSessionStatus.Completed ||
+                     s.Status == CBT.Shared.Models.ExamSessionStatus.Graded));
                 
                 var hasAttempts = attempts != null && attempts.Any();
                 
@@ -439,7 +440,8 @@ public partial class CandidateDialogViewModel : ObservableObject
                             s.StudentId == _existingUser.Id && 
                             (s.Status == CBT.Shared.Models.ExamSessionStatus.InProgress || 
                              s.Status == CBT.Shared.Models.ExamSessionStatus.Submitted || 
-                             s.Status == CBT.Shared.Models.ExamSessionStatus.Completed));
+                             s.Status == CBT.Shared.Models.ExamSessionStatus.Completed ||
+                             s.Status == CBT.Shared.Models.ExamSessionStatus.Graded));
                         
                         if (attempts != null && attempts.Any())
                         {

@@ -291,6 +291,7 @@ namespace CBT.Admin.ViewModels
                         ? Math.Round(CurrentScore * 100m / TotalMarksAvailable, 2)
                         : session.Percentage;
                     session.IsPassed = CurrentScore >= _passingScore;
+                    session.Status = ExamSessionStatus.Graded;
                 }
 
                 await _unitOfWork.SaveChangesAsync();

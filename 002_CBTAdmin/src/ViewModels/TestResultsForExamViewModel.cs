@@ -359,7 +359,7 @@ namespace CBT.Admin.ViewModels
             var sessions = await context.Set<ExamSession>()
                 .AsNoTracking()
                 .Include(s => s.Student)
-                .Where(s => s.ExamId == ExamId && (s.Status == SessionStatus.Completed || s.Status == SessionStatus.Terminated))
+                .Where(s => s.ExamId == ExamId && (s.Status == ExamSessionStatus.Completed || s.Status == ExamSessionStatus.Submitted || s.Status == ExamSessionStatus.Graded || s.Status == ExamSessionStatus.Terminated))
                 .OrderByDescending(s => s.SubmittedTime ?? s.EndTime ?? s.StartTime)
                 .ToListAsync();
 
@@ -389,7 +389,7 @@ namespace CBT.Admin.ViewModels
                 var shortAnswers = sessionAnswers.Where(a => a.Question is { Type: QuestionType.ShortAnswer }).ToList();
                 var hasShort = shortAnswers.Any();
                 hasShortAnswerQuestions |= hasShort;
-                var shortPendingCount = shortAnswers.Count(a => (a.Question?.Marks ?? 0) > 0 && a.MarksObtained < (a.Question?.Marks ?? 0));
+                var shortPendingCount = session.Status == ExamSessionStatus.Graded ? 0 : shortAnswers.Count(a => (a.Question?.Marks ?? 0) > 0 && a.MarksObtained < (a.Question?.Marks ?? 0));
                 manualGradingPending += shortPendingCount;
 
                 var student = session.Student;
