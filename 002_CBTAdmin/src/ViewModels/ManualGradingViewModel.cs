@@ -272,9 +272,9 @@ namespace CBT.Admin.ViewModels
                         continue;
 
                     answer.MarksObtained = question.MarksAwarded;
-                    if (answer.Question?.Marks > 0)
+                    if (question.MaxMarks > 0)
                     {
-                        answer.IsCorrect = question.MarksAwarded >= answer.Question.Marks;
+                        answer.IsCorrect = question.MarksAwarded >= question.MaxMarks;
                     }
                     else
                     {

@@ -16,7 +16,7 @@ public partial class ManualGradingWindow : Window
 
     private void ViewModel_RequestClose(object? sender, bool? result)
     {
-        DialogResult = result;
-        Close();
+        // Setting DialogResult closes a window shown with ShowDialog
+        DialogResult = result ?? false;
     }
 }
