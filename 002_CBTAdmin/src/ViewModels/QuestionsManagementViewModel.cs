@@ -25,6 +25,12 @@ public partial class QuestionsManagementViewModel : ObservableObject
         ".gif"
     };
 
+    /// <summary>Folder the server's images endpoint serves question images from.</summary>
+    public static string QuestionImagesRoot => SystemPath.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "TelteDorCBT",
+                "QuestionImages");
+
     [ObservableProperty]
     private ObservableCollection<Question> _questions = new();
 
@@ -337,9 +343,7 @@ public partial class QuestionsManagementViewModel : ObservableObject
             }
 
             var imagesRoot = SystemPath.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                "TelteDorCBT",
-                "QuestionImages",
+                QuestionImagesRoot,
                 $"Exam_{_exam.Id}");
 
             Directory.CreateDirectory(imagesRoot);

@@ -20,7 +20,7 @@ namespace CBT.Admin.Views
 
         private async void ExamAccreditationDialog_Loaded(object sender, RoutedEventArgs e)
         {
-            await _viewModel.LoadCheckoutHistoryAsync();
+            await _viewModel.InitializeAsync();
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

@@ -27,7 +27,31 @@ namespace CBT.Admin.Views
 
         private void ImportExamButton_Click(object sender, RoutedEventArgs e)
         {
-            MessageBox.Show("Import Exam dialog will open here.\n\nThis feature will allow you to import exams from files (Excel, JSON, etc.) with questions and configurations.", "Import Exam", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                var serviceProvider = (Application.Current as App)?.GetServiceProvider();
+                if (serviceProvider == null) return;
+
+                var viewModel = new ImportExamsViewModel(
+                    (serviceProvider.GetService(typeof(CBT.Data.UnitOfWork.IUnitOfWork)) as CBT.Data.UnitOfWork.IUnitOfWork)!,
+                    serviceProvider.GetService(typeof(CBT.Admin.Services.IToastService)) as CBT.Admin.Services.IToastService,
+                    async () =>
+                    {
+                        if (DataContext is ExamManagementViewModel vm)
+                        {
+                            await vm.LoadExamsAsync();
+                        }
+                    },
+                    serviceProvider.GetService(typeof(CBT.Admin.Services.IUserContextService)) as CBT.Admin.Services.IUserContextService,
+                    serviceProvider.GetService(typeof(CBT.Admin.Services.ISubscriptionAccountService)) as CBT.Admin.Services.ISubscriptionAccountService);
+
+                var dialog = new ImportExamsDialog(viewModel) { Owner = Window.GetWindow(this) };
+                dialog.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error opening import dialog: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void PreviousPageButton_Click(object sender, RoutedEventArgs e)

@@ -1,0 +1,18 @@
+using System.Windows;
+using CBT.Admin.ViewModels;
+
+namespace CBT.Admin.Views;
+
+public partial class ImportExamsDialog : Window
+{
+    public ImportExamsDialog(ImportExamsViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+    }
+
+    private void CancelButton_Click(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+}

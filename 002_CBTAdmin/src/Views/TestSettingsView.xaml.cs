@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CBT.Admin.Views;
+
+public partial class TestSettingsView : UserControl
+{
+    public TestSettingsView()
+    {
+        InitializeComponent();
+    }
+}
