@@ -412,7 +412,7 @@ public partial class ExamManagementViewModel : ObservableObject
         {
             // Get services from application service provider
             var authService2 = (System.Windows.Application.Current as App)?.GetServiceProvider()?.GetService(typeof(ISubscriptionAccountService)) as ISubscriptionAccountService;
-            var viewModel = new TestDialogViewModel(_unitOfWork!, null, (_) => LoadExamsAsync(), _toastService, _userContextService, authService2);
+            var viewModel = new TestDialogViewModel(_unitOfWork!, null, (saved) => _ = LoadExamsAsync(), _toastService, _userContextService, authService2);
             var dialog = new CBT.Admin.Views.TestDialog(viewModel);
             
             // Only set owner if we have a valid visible window
@@ -455,7 +455,7 @@ public partial class ExamManagementViewModel : ObservableObject
         try
         {
             // Don't pass toast notification for updates - user doesn't want notification when updating exam
-            var viewModel = new TestDialogViewModel(_unitOfWork!, exam, (_) => LoadExamsAsync(), null, _userContextService);
+            var viewModel = new TestDialogViewModel(_unitOfWork!, exam, (saved) => _ = LoadExamsAsync(), null, _userContextService);
             var dialog = new CBT.Admin.Views.TestDialog(viewModel);
             
             // Only set owner if we have a valid visible window

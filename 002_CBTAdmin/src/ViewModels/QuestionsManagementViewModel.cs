@@ -109,7 +109,7 @@ public partial class QuestionsManagementViewModel : ObservableObject
     {
         try
         {
-            var dialogViewModel = new QuestionDialogViewModel(_unitOfWork, _exam, null, _ => LoadQuestionsAsync(), _toastService);
+            var dialogViewModel = new QuestionDialogViewModel(_unitOfWork, _exam, null, saved => _ = LoadQuestionsAsync(), _toastService);
             var dialog = new CBT.Admin.Views.QuestionDialog(dialogViewModel);
             // Set owner using same pattern as other dialogs
             var owner = System.Windows.Application.Current?.Windows
