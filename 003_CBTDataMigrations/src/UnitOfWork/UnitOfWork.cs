@@ -75,6 +75,9 @@ public class UnitOfWork : IUnitOfWork
             }
         }
 
-        return await Context.SaveChangesAsync();
+        var saved = await Context.SaveChangesAsync();
+        // Callers reload untracked copies after saving and attach those next time: nothing saved stays tracked
+        Context.ChangeTracker.Clear();
+        return saved;
     }
 }
