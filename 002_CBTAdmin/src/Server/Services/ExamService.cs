@@ -331,6 +331,12 @@ namespace CBT.Admin.Server.Services
                 throw new InvalidOperationException("This exam has already been completed and cannot be retaken.");
             }
 
+            // The device the candidate sits at (registered under their user id), so per-device commands find the session
+            var device = (await _unitOfWork.Devices.FindAsync(d => d.UserId == studentId && d.IsActive))
+                .OrderByDescending(d => d.MachineName == machineName)
+                .ThenByDescending(d => d.LastSeen)
+                .FirstOrDefault();
+
             // Find active (in-progress) session for resuming
             var session = existingSessions.FirstOrDefault(s => s.Status == ExamSessionStatus.InProgress);
             if (session == null)
@@ -343,6 +349,7 @@ namespace CBT.Admin.Server.Services
                     Status = ExamSessionStatus.InProgress,
                     ClientIpAddress = clientIp,
                     ClientMachineName = machineName,
+                    DeviceId = device?.Id,
                     TotalMarks = exam.TotalMarks
                 };
                 await _unitOfWork.ExamSessions.AddAsync(session);
@@ -354,6 +361,7 @@ namespace CBT.Admin.Server.Services
                 // Update session info if resuming
                 session.ClientIpAddress = clientIp;
                 session.ClientMachineName = machineName;
+                session.DeviceId = device?.Id ?? session.DeviceId;
                 _unitOfWork.ExamSessions.Update(session);
                 await _unitOfWork.SaveChangesAsync();
             }
