@@ -13,7 +13,7 @@ public class DashboardDeviceSessionTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task StartedSessionIsFoundForTheCandidatesDevice()
     {
-        using var uow = _db.CreateUnitOfWork();
+        var uow = _db.CreateUnitOfWork();
         var student = new User { Username = "dev-student", FullName = "Dev Student", Email = "dev@student.test", Role = UserRole.Student };
         var exam = new Exam { Title = "Device Test", DurationMinutes = 30, TotalMarks = 10, IsActive = true };
         await uow.Users.AddAsync(student);

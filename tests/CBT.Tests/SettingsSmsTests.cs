@@ -23,8 +23,7 @@ public class SettingsSmsTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task SavedSenderIdAndTemplateAreLoadedAgain()
     {
-        var user = new UserContextService();
-        user.SetUser(new UserDto { Id = 1, Username = "admin" });
+        var user = new SignedInAdmin();
 
         var vm = await LoadedViewModelAsync(user);
         vm.SenderId = "SCHOOL";
@@ -35,5 +34,15 @@ public class SettingsSmsTests : IClassFixture<TestDatabase>
         var reloaded = await LoadedViewModelAsync(user);
         Assert.Equal("SCHOOL", reloaded.SenderId);
         Assert.Contains(reloaded.Templates, t => t.Content == "Hello (Candidate Name), (Reg No)");
+    }
+
+    // The signed-in staff member (UserContextService also writes WPF application properties)
+    private sealed class SignedInAdmin : IUserContextService
+    {
+        public UserDto? CurrentUser { get; } = new UserDto { Id = 1, Username = "admin" };
+        public string? AuthToken => null;
+        public bool IsAuthenticated => true;
+        public void SetUser(UserDto user, string? token = null) { }
+        public void ClearUser() { }
     }
 }

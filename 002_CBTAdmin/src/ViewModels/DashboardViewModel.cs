@@ -523,8 +523,8 @@ namespace CBT.Admin.ViewModels
                     // Test Management Stats
                     var exams = (await _unitOfWork.Exams.GetAllAsync()).ToList();
                     var candidates = (await _unitOfWork.Users.FindAsync(u => u.Role == UserRole.Candidate)).ToList();
-                    var activeSessions = (await _unitOfWork.ExamSessions.FindAsync(s => s.Status == ExamStatus.InProgress)).ToList();
-                    var completedSessions = (await _unitOfWork.ExamSessions.FindAsync(s => s.Status == ExamStatus.Completed || s.Status == ExamStatus.Submitted)).ToList();
+                    var activeSessions = (await _unitOfWork.ExamSessions.FindAsync(s => s.Status == ExamSessionStatus.InProgress)).ToList();
+                    var completedSessions = (await _unitOfWork.ExamSessions.FindAsync(s => s.Status == ExamSessionStatus.Completed || s.Status == ExamSessionStatus.Submitted || s.Status == ExamSessionStatus.Graded)).ToList();
                     var devices = (await _unitOfWork.Devices.GetAllAsync()).ToList();
                     var centers = (await _unitOfWork.Centers.GetAllAsync()).ToList();
                     var systemSettings = (await _unitOfWork.SystemSettings.GetAllAsync()).ToList();

@@ -274,7 +274,7 @@ public partial class MonitoringViewModel : ObservableObject
             try
             {
                 System.Diagnostics.Debug.WriteLine("[MonitoringViewModel] Querying ongoing tests from database");
-                var activeSessions = await _unitOfWork.ExamSessions.FindAsync(s => s.Status == ExamStatus.InProgress);
+                var activeSessions = await _unitOfWork.ExamSessions.FindAsync(s => s.Status == ExamSessionStatus.InProgress);
                 ongoingTests = activeSessions.Count();
                 System.Diagnostics.Debug.WriteLine($"[MonitoringViewModel] Found {ongoingTests} ongoing tests");
             }

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CBT.Admin.Services;
