@@ -442,6 +442,10 @@ public partial class MonitoringViewModel : ObservableObject
         
         // Update page numbers for pagination UI
         UpdatePageNumbers();
+        OnPropertyChanged(nameof(CanGoToPreviousPage));
+        OnPropertyChanged(nameof(CanGoToNextPage));
+        OnPropertyChanged(nameof(StartIndex));
+        OnPropertyChanged(nameof(EndIndex));
         }
 
     private IEnumerable<Device> ApplySortAscending(IEnumerable<Device> devices)
