@@ -272,9 +272,9 @@ namespace CBT.Admin.ViewModels
                         continue;
 
                     answer.MarksObtained = question.MarksAwarded;
-                    if (answer.Question?.Marks > 0)
+                    if (question.MaxMarks > 0)
                     {
-                        answer.IsCorrect = question.MarksAwarded >= answer.Question.Marks;
+                        answer.IsCorrect = question.MarksAwarded >= question.MaxMarks;
                     }
                     else
                     {
@@ -291,6 +291,7 @@ namespace CBT.Admin.ViewModels
                         ? Math.Round(CurrentScore * 100m / TotalMarksAvailable, 2)
                         : session.Percentage;
                     session.IsPassed = CurrentScore >= _passingScore;
+                    session.Status = ExamSessionStatus.Graded;
                 }
 
                 await _unitOfWork.SaveChangesAsync();
