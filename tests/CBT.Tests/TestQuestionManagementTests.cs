@@ -3,13 +3,14 @@ using CBT.Shared.Models;
 namespace CBT.Tests;
 
 /// <summary>
-/// Managing a test's questions (QuestionsManagementViewModel) with the one unit of work the Test page holds
+/// Moving a test's questions with the one unit of work the Test page holds, as QuestionsManagementViewModel moves them
+/// (its own methods reach message boxes, which cannot load here)
 /// </summary>
-public class QuestionManagementTests : IClassFixture<TestDatabase>
+public class TestQuestionManagementTests : IClassFixture<TestDatabase>
 {
     private readonly TestDatabase _db;
 
-    public QuestionManagementTests(TestDatabase db) => _db = db;
+    public TestQuestionManagementTests(TestDatabase db) => _db = db;
 
     [Fact]
     public async Task MovingAQuestionDownTwice_PutsItLast()

@@ -9,7 +9,7 @@ namespace CBT.Tests;
 /// <summary>
 /// Question import (Test › Manage Questions › Import): the template the dialog downloads is read back by its parsers
 /// </summary>
-public class QuestionImportTests
+public class TestQuestionImportTests
 {
     private static object? Call(object target, string method, params object[] args) =>
         target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args);
