@@ -93,6 +93,23 @@ namespace CBT.Admin.Views
         }
 
         /// <summary>
+        /// Finds the first visual descendant of the given type (depth first)
+        /// </summary>
+        private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T match)
+                    return match;
+                var descendant = FindVisualChild<T>(child);
+                if (descendant != null)
+                    return descendant;
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Recursively attaches Popup.Opened handler to a MenuItem and its children
         /// </summary>
         private void AttachPopupHandlerToMenuItem(MenuItem menuItem)
