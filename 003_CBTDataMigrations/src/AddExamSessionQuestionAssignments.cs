@@ -525,7 +525,7 @@ namespace CBT.Data.Migrations
             migrationBuilder.InsertData(
                 table: "users",
                 columns: new[] { "Id", "CenterId", "ClassName", "CreatedAt", "Email", "FullName", "IsActive", "LastLogin", "ModifiedAt", "PasswordHash", "Phone", "ProfilePictureUrl", "RegistrationNumber", "Role", "SeatNumber", "Username" },
-                values: new object[] { 1, null, null, new DateTime(2026, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc), "", "Administrator", true, null, null, "6G94qKPK8LYNjnTllCqm2G3BUM08AzOK7yW30tfjrMc=", null, null, null, 1, null, "admin" });
+                values: new object[] { 1, null, null, new DateTime(2026, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc), "admin@cbt.local", "Administrator", true, null, null, "6G94qKPK8LYNjnTllCqm2G3BUM08AzOK7yW30tfjrMc=", null, null, null, 1, null, "admin" });
 
             migrationBuilder.CreateIndex(
                 name: "IX_accreditations_ExamId",

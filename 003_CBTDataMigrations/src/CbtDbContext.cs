@@ -41,7 +41,7 @@ public class CbtDbContext : DbContext
                 Username = "admin",
                 PasswordHash = "6G94qKPK8LYNjnTllCqm2G3BUM08AzOK7yW30tfjrMc=",
                 FullName = "Administrator",
-                Email = string.Empty,
+                Email = "admin@cbt.local",
                 Role = UserRole.Admin,
                 IsActive = true,
                 CreatedAt = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc)

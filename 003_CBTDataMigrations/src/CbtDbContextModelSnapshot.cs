@@ -844,7 +844,7 @@ namespace CBT.Data.Migrations
                         {
                             Id = 1,
                             CreatedAt = new DateTime(2026, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc),
-                            Email = "",
+                            Email = "admin@cbt.local",
                             FullName = "Administrator",
                             IsActive = true,
                             PasswordHash = "6G94qKPK8LYNjnTllCqm2G3BUM08AzOK7yW30tfjrMc=",

@@ -75,9 +75,6 @@ public class UnitOfWork : IUnitOfWork
             }
         }
 
-        var saved = await Context.SaveChangesAsync();
-        // Callers reload untracked copies after saving and attach those next time: nothing saved stays tracked
-        Context.ChangeTracker.Clear();
-        return saved;
+        return await Context.SaveChangesAsync();
     }
 }
