@@ -57,7 +57,7 @@ public partial class WebcamStreamViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _isConnecting = true;
 
-    public WebcamStreamViewModel(IAdminRealtimeService realtimeService, string deviceId, string deviceName)
+    public WebcamStreamViewModel(IAdminRealtimeService realtimeService, string deviceId, string deviceName, bool startStreaming = true)
     {
         _realtimeService = realtimeService;
         DeviceId = deviceId;
@@ -79,7 +79,8 @@ public partial class WebcamStreamViewModel : ObservableObject, IDisposable
         _frameTimer.Start();
 
         // Start streaming
-        _ = StartStreamingAsync();
+        if (startStreaming)
+            _ = StartStreamingAsync();
     }
 
     private async Task StartStreamingAsync()
@@ -121,7 +122,7 @@ public partial class WebcamStreamViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async Task StopStreamingAsync()
+    public async Task StopStreamingAsync()
     {
         try
         {
