@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using CBT.Admin.ViewModels;
 using CBT.Shared.DTOs;
 using CBT.Shared.Models;
 
@@ -64,8 +65,7 @@ public class ServerExamTests : ServerTestBase
     public async Task ExamQuestionsAndQuestionImage_AreServed()
     {
         var exam = await AddExamAsync();
-        var imagesRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "TelteDorCBT", "QuestionImages", $"Exam_{exam.Id}");
+        var imagesRoot = Path.Combine(QuestionsManagementViewModel.QuestionImagesRoot, $"Exam_{exam.Id}");
         Directory.CreateDirectory(imagesRoot);
         var imagePath = Path.Combine(imagesRoot, "1.png");
         var imageBytes = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };

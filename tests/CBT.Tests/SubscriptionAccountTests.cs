@@ -35,7 +35,7 @@ public class SubscriptionAccountTests : IClassFixture<TestDatabase>, IClassFixtu
 
         var accounts = (await _db.CreateUnitOfWork().SubscriptionAccounts.GetAllAsync()).ToList();
         var account = Assert.Single(accounts);
-        Assert.Equal(("trial@teltedorcbt.local", "Free Trial", "trial", trial.Id), (account.Email, account.PlanName, account.PaymentMethod, account.PlanId));
+        Assert.Equal((SubscriptionStatusService.TrialEmail, "Free Trial", "trial", trial.Id), (account.Email, account.PlanName, account.PaymentMethod, account.PlanId));
         Assert.InRange(account.EndDate!.Value, DateTime.UtcNow.AddDays(13.9), DateTime.UtcNow.AddDays(14));
     }
 

@@ -17,7 +17,7 @@ namespace CBT.Admin.Services;
 /// </summary>
 public class SubscriptionAccountService : ISubscriptionAccountService, ICandidateLimitValidator
 {
-    private const string TrialEmail = "trial@teltedorcbt.local";
+    private const string TrialEmail = SubscriptionStatusService.TrialEmail;
     private const string TrialPlanName = "Free Trial";
 
     private readonly IUnitOfWork? _unitOfWork;

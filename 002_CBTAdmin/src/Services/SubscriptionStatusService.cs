@@ -12,6 +12,9 @@ namespace CBT.Admin.Services
     /// </summary>
     public class SubscriptionStatusService : ISubscriptionStatusService
     {
+        /// <summary>Email of the built-in trial account</summary>
+        public const string TrialEmail = "trial@teltedorcbt.local";
+
         private readonly IUnitOfWork _unitOfWork;
         private readonly IServiceProvider _serviceProvider;
 
@@ -300,7 +303,7 @@ namespace CBT.Admin.Services
         {
             if (account == null) return false;
             
-            return account.Email?.Equals("trial@teltedorcbt.local", StringComparison.OrdinalIgnoreCase) == true ||
+            return account.Email?.Equals(TrialEmail, StringComparison.OrdinalIgnoreCase) == true ||
                    account.PlanName?.Equals("Free Trial", StringComparison.OrdinalIgnoreCase) == true ||
                    account.PaymentMethod?.Equals("trial", StringComparison.OrdinalIgnoreCase) == true;
         }
