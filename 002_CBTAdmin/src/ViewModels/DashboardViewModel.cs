@@ -244,7 +244,7 @@ namespace CBT.Admin.ViewModels
         /// <summary>
         /// Starts auto-refresh that calls MainViewModel.SyncDataCommand —
         /// the same path used by the Sync button.
-        /// Uses Task.Run + async delay instead of a DispatcherTimer.
+        /// Runs an async delay loop on the UI dispatcher (MainWindow and the pages belong to it) instead of a DispatcherTimer.
         /// </summary>
         private void StartAutoRefresh()
         {
@@ -254,7 +254,7 @@ namespace CBT.Admin.ViewModels
             _autoRefreshCts = new CancellationTokenSource();
             var token = _autoRefreshCts.Token;
 
-            Task.Run(async () =>
+            Application.Current?.Dispatcher.InvokeAsync(async () =>
             {
                 while (!token.IsCancellationRequested)
                 {
@@ -282,7 +282,7 @@ namespace CBT.Admin.ViewModels
                         // Continue on error
                     }
                 }
-            }, token);
+            });
         }
 
         private void StopAutoRefresh()

@@ -15,6 +15,12 @@ public partial class LoginWindow : Window
         InitializeComponent();
         _viewModel = viewModel;
         DataContext = viewModel;
+        // Closed before a login: App holds the program open (OnExplicitShutdown) until the main window is shown
+        Closed += (_, _) =>
+        {
+            if (Application.Current.ShutdownMode == ShutdownMode.OnExplicitShutdown)
+                Application.Current.Shutdown();
+        };
     }
 
     private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
