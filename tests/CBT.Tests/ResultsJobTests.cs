@@ -117,4 +117,20 @@ public class ResultsJobTests : IClassFixture<TestDatabase>
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void ResultDetail_UntickingOneCandidate_LeavesTheOthersSelectedForExport()
+    {
+        var summary = new TestResultSummaryViewModel
+        {
+            ExamTitle = "Chemistry",
+            Candidates = new[] { "Ada", "Bola", "Chi" }.Select(n => new CandidateResultViewModel { CandidateName = n }).ToList()
+        };
+        var viewModel = new TestResultDetailViewModel(summary);
+
+        viewModel.Candidates.Single(c => c.CandidateName == "Bola").IsSelected = false;
+
+        Assert.False(viewModel.SelectAll);
+        Assert.Equal(new[] { "Ada", "Chi" }, viewModel.SelectedCandidates.Select(c => c.CandidateName).OrderBy(n => n));
+    }
 }

@@ -173,6 +173,10 @@ namespace CBT.Admin.ViewModels
 
         partial void OnSelectAllChanged(bool value)
         {
+            // Unticking one recipient clears "select all" without unticking the rest
+            if (!value && Recipients.Any(c => !c.IsSelected))
+                return;
+
             foreach (var recipient in Recipients)
             {
                 recipient.IsSelected = value;

@@ -43,6 +43,10 @@ namespace CBT.Admin.ViewModels
 
         partial void OnSelectAllChanged(bool value)
         {
+            // Unticking one candidate clears "select all" without unticking the rest
+            if (!value && Candidates.Any(c => !c.IsSelected))
+                return;
+
             foreach (var candidate in Candidates)
             {
                 candidate.IsSelected = value;
