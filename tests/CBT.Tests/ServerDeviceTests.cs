@@ -116,8 +116,10 @@ public class ServerDeviceTests : ServerTestBase
         Assert.Equal("StopStreamWebcam", await NextCommandAsync());
 
         var disconnected = Expect<DeviceStatusDto>(admin, "DeviceStatusChanged", s => s.DeviceId == deviceId && !s.IsConnected);
+        var streamStopped = Expect<string>(admin, "WebcamStreamStopped", id => id == deviceId);
         await device.StopAsync();
         await WithinAsync(disconnected);
+        await WithinAsync(streamStopped);
         Assert.False((await Db.CreateUnitOfWork().Devices.FirstOrDefaultAsync(d => d.DeviceId == deviceId))!.IsActive);
     }
 }

@@ -35,6 +35,7 @@ public class ExamHub : Hub
         if (!string.IsNullOrWhiteSpace(deviceId))
         {
             await _deviceService.MarkDeviceDisconnectedAsync(deviceId);
+            await Clients.Group("Admins").SendAsync("WebcamStreamStopped", deviceId);
             var device = await _deviceService.GetDeviceByDeviceIdAsync(deviceId);
             if (device != null)
             {
