@@ -63,6 +63,7 @@ public partial class MultiDeviceWebcamStreamViewModel : ObservableObject, IDispo
             // Create device stream view models
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
+                foreach (var stream in DeviceStreams) stream.Dispose();
                 DeviceStreams.Clear();
                 
                 foreach (var device in devices)
