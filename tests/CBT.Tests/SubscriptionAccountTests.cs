@@ -52,19 +52,26 @@ public class SubscriptionAccountTests : IClassFixture<TestDatabase>, IClassFixtu
     }
 
     [Fact]
-    public async Task Login_IsRefusedByTheCloud_LogoutAndLogoutToTrial()
+    public async Task Login_IsRefusedByTheCloud_LogoutNeverRestartsAnExpiredTrial()
     {
         SubscriptionAppServices.AddPackage(_db, "Free Trial", 14, 2, 1);
         await _accounts.AutoLoginIfEmptyAsync();
+        var unitOfWork = _db.CreateUnitOfWork();
+        var trial = (await unitOfWork.SubscriptionAccounts.GetAllAsync()).Single();
+        trial.EndDate = DateTime.UtcNow.AddDays(-1);
+        unitOfWork.SubscriptionAccounts.Update(trial);
+        await unitOfWork.SaveChangesAsync();
 
         Assert.False(await _accounts.LoginAsync("owner@example.org", "secret"));
-        Assert.Equal("trial", (await _accounts.GetCurrentAccountAsync())!.PaymentMethod);
-
         await _accounts.LogoutAsync();
-        Assert.Null(await _accounts.GetCurrentAccountAsync());
-
         Assert.True(await _accounts.LogoutToTrialAsync());
-        Assert.Equal("Free Trial", (await _accounts.GetCurrentAccountAsync())!.PlanName);
+        Assert.True(await _accounts.AutoLoginIfEmptyAsync());
+
+        var account = Assert.Single(await _db.CreateUnitOfWork().SubscriptionAccounts.GetAllAsync());
+        Assert.Equal((trial.Id, trial.AccountId), (account.Id, account.AccountId));
+        Assert.Equal(trial.EndDate!.Value, account.EndDate!.Value, TimeSpan.FromMilliseconds(1));
+        Assert.False((await _accounts.CanAddCandidatesAsync(1)).IsAllowed);
+        Assert.False((await _accounts.CanAddExamsAsync(1)).IsAllowed);
     }
 
     [Fact]

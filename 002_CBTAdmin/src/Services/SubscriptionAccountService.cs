@@ -113,9 +113,22 @@ public class SubscriptionAccountService : ISubscriptionAccountService, ICandidat
         {
             throw new HttpRequestException($"API validation failed (422): {content}");
         }
-        // No account is taken from the server's answer: no setting (BaseUrl) may stand in for the licence check
-        Log.Warning("Subscription login refused by the server ({StatusCode}) for {Email}", response.StatusCode, email);
-        return false;
+        using var json = response.IsSuccessStatusCode ? JsonDocument.Parse(content) : null;
+        var account = json != null && json.RootElement.TryGetProperty("success", out var success) && success.ValueKind == JsonValueKind.True
+            && json.RootElement.TryGetProperty("data", out var data) ? data.Deserialize<SubscriptionAccount>(JsonOptions) : null;
+        if (account == null)
+        {
+            Log.Warning("Subscription login refused by the server ({StatusCode}) for {Email}", response.StatusCode, email);
+            return false;
+        }
+
+        await LogoutAsync();
+        var unitOfWork = GetUnitOfWork()!;
+        account.Id = 0;
+        await unitOfWork.SubscriptionAccounts.AddAsync(account);
+        await unitOfWork.SaveChangesAsync();
+        Log.Information("Subscription account {AccountId} logged in", account.AccountId);
+        return true;
     }
 
     public async Task<SubscriptionAccount?> GetCurrentAccountAsync()
@@ -135,7 +148,7 @@ public class SubscriptionAccountService : ISubscriptionAccountService, ICandidat
         {
             return;
         }
-        await unitOfWork.Context.Set<SubscriptionAccount>().ExecuteDeleteAsync();
+        await unitOfWork.Context.Set<SubscriptionAccount>().Where(a => a.Email != TrialEmail).ExecuteDeleteAsync();
         Log.Information("Subscription account logged out");
     }
 
