@@ -470,6 +470,7 @@ public partial class CandidateDialogViewModel : ObservableObject
                 user.RegistrationNumber = RegistrationNumber;
                 user.Phone = string.IsNullOrWhiteSpace(Phone) ? null : Phone;
                 user.ClassName = string.IsNullOrWhiteSpace(ClassName) ? null : ClassName;
+                user.IsActive = IsActive;
                 
                 // Handle profile picture save
                 if (!string.IsNullOrEmpty(_profilePicturePath))

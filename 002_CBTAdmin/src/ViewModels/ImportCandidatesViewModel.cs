@@ -417,7 +417,7 @@ public partial class ImportCandidatesViewModel : ObservableObject
         int fullNameColumn = headerMap.GetValueOrDefault("FullName", headerMap.GetValueOrDefault("Full Name", -1));
         int emailColumn = headerMap.GetValueOrDefault("Email", -1);
         int regColumn = headerMap.GetValueOrDefault("RegistrationNumber", headerMap.GetValueOrDefault("Registration Number", headerMap.GetValueOrDefault("RegNumber", -1)));
-        int phoneColumn = headerMap.GetValueOrDefault("Phone", headerMap.GetValueOrDefault("Phone Number", -1));
+        int phoneColumn = headerMap.GetValueOrDefault("Phone", headerMap.GetValueOrDefault("Phone Number", headerMap.GetValueOrDefault("PhoneNumber", -1)));
         int classColumn = headerMap.GetValueOrDefault("ClassName", headerMap.GetValueOrDefault("Class Name", headerMap.GetValueOrDefault("Class", -1)));
 
         if (fullNameColumn < 0 || emailColumn < 0)

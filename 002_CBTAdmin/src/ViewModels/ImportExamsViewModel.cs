@@ -415,7 +415,7 @@ namespace CBT.Admin.ViewModels
                         await _unitOfWork.SaveChangesAsync();
 
                         // Create questions and options
-                        int orderIndex = 0;
+                        int orderIndex = 1;
                         foreach (var questionData in examData.Questions)
                         {
                             try

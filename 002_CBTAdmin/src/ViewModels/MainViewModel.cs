@@ -120,6 +120,7 @@ namespace CBT.Admin.ViewModels
             _realtimeService = realtimeService;
             _toastService = toastService;
             _serverBaseUrl = configuration["ServerSettings:Url"] ?? "http://localhost:8000";
+            ServerUrl = NormalizeHubUrl();
 
             // Set initial view
             CurrentViewModel = dashboardViewModel;

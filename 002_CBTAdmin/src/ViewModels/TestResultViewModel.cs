@@ -522,7 +522,7 @@ namespace CBT.Admin.ViewModels
                         Quote(candidate.SubmissionTimeLocal.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)),
                         Quote(candidate.TimeTakenDisplay),
                         candidate.CorrectAnswers,
-                        candidate.TotalAnswers,
+                        candidate.QuestionCount,
                         Quote(candidate.Phone ?? string.Empty),
                         Quote(candidate.Email ?? string.Empty),
                         Quote(candidate.SeatNumber ?? string.Empty)

@@ -127,14 +127,6 @@ namespace CBT.Admin.Views
                     popup.Opened -= Popup_Opened;
                     popup.Opened += Popup_Opened;
                 }
-                else
-                {
-                    // If popup not found, try again after a short delay
-                    Dispatcher.BeginInvoke(new Action(() =>
-                    {
-                        AttachPopupHandlerToMenuItem(menuItem);
-                    }), DispatcherPriority.Input);
-                }
             }), DispatcherPriority.Loaded);
 
             // Recursively handle submenus
