@@ -39,6 +39,9 @@ public class SubscriptionStatusTests : IClassFixture<TestDatabase>, IClassFixtur
     [Fact]
     public async Task Status_ForTrialActiveExpiringExpiredAndNoAccount()
     {
+        var none = await StatusWithAsync(null);
+        Assert.Equal(("No subscription account found", false), (none.StatusMessage, none.CanCreateContent));
+
         SubscriptionAppServices.AddPackage(_db, "Free Trial", 14, 2, 1);
         await _services.GetRequiredService<ISubscriptionAccountService>().AutoLoginIfEmptyAsync();
         var trial = await _services.GetRequiredService<ISubscriptionStatusService>().GetSubscriptionStatusAsync();
@@ -53,9 +56,6 @@ public class SubscriptionStatusTests : IClassFixture<TestDatabase>, IClassFixtur
 
         var expired = await StatusWithAsync(Paid(-2));
         Assert.Equal((true, 2, false, false), (expired.IsExpired, expired.DaysExpired, expired.IsActive, expired.CanCreateContent));
-
-        var none = await StatusWithAsync(null);
-        Assert.Equal(("No subscription account found", false), (none.StatusMessage, none.CanCreateContent));
     }
 
     [Fact]
