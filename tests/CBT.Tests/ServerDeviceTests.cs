@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using CBT.Shared.DTOs;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 
 namespace CBT.Tests;
@@ -10,10 +11,16 @@ public class ServerDeviceTests : ServerTestBase
 {
     public ServerDeviceTests(TestDatabase db) : base(db) { }
 
+    private async Task<string> LoginTokenAsync(LoginRequest request)
+    {
+        var response = await Http.PostAsJsonAsync("/api/auth/login", request);
+        return (await response.Content.ReadFromJsonAsync<LoginResponse>())!.Token!;
+    }
+
     private async Task<HubConnection> ConnectAdminAsync()
     {
         var admin = await ConnectHubAsync();
-        await admin.InvokeAsync("RegisterAdmin", "admin");
+        await admin.InvokeAsync("RegisterAdmin", "admin", await LoginTokenAsync(new LoginRequest { Username = "admin", Password = "Admin@123" }));
         return admin;
     }
 
@@ -88,6 +95,13 @@ public class ServerDeviceTests : ServerTestBase
         var device = await ConnectHubAsync();
         await device.InvokeAsync<DeviceStatusDto>("RegisterDevice", new DeviceRegistrationRequest { DeviceId = deviceId });
 
+        // a candidate's client, even with its own login token, is no admin
+        var candidate = await AddCandidateAsync();
+        var candidateToken = await LoginTokenAsync(new LoginRequest { LoginType = "local", RegistrationNumber = candidate.RegistrationNumber });
+        await Assert.ThrowsAsync<HubException>(() => device.InvokeAsync("RegisterAdmin", "candidate", candidateToken));
+        await Assert.ThrowsAsync<HubException>(() => device.InvokeAsync("SendCommandToAllDevices", "ShutdownComputer", null));
+        await Assert.ThrowsAsync<HubException>(() => device.InvokeAsync("SubmitOngoingExam", 17));
+
         var commands = System.Threading.Channels.Channel.CreateUnbounded<string>();
         device.On<string, JsonElement?>("ReceiveCommand", (command, _) => commands.Writer.TryWrite(command));
         async Task<string> NextCommandAsync() => await commands.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
@@ -115,9 +129,16 @@ public class ServerDeviceTests : ServerTestBase
         await admin.InvokeAsync("StopWebcamStream", deviceId);
         Assert.Equal("StopStreamWebcam", await NextCommandAsync());
 
+        // the device reconnects before its old connection's disconnect is handled: it stays connected
+        var reconnected = await ConnectHubAsync();
+        await reconnected.InvokeAsync<DeviceStatusDto>("RegisterDevice", new DeviceRegistrationRequest { DeviceId = deviceId });
+        await device.StopAsync();
+        await Task.Delay(1000);
+        Assert.True((await Db.CreateUnitOfWork().Devices.FirstOrDefaultAsync(d => d.DeviceId == deviceId))!.IsActive);
+
         var disconnected = Expect<DeviceStatusDto>(admin, "DeviceStatusChanged", s => s.DeviceId == deviceId && !s.IsConnected);
         var streamStopped = Expect<string>(admin, "WebcamStreamStopped", id => id == deviceId);
-        await device.StopAsync();
+        await reconnected.StopAsync();
         await WithinAsync(disconnected);
         await WithinAsync(streamStopped);
         Assert.False((await Db.CreateUnitOfWork().Devices.FirstOrDefaultAsync(d => d.DeviceId == deviceId))!.IsActive);

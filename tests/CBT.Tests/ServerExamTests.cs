@@ -163,7 +163,7 @@ public class ServerExamTests : ServerTestBase
         var session = await StartAsync(exam.Id, candidate.Id);
         var first = session.Questions.First(q => q.Type == QuestionType.MultipleChoice);
         await SubmitAsync(new SubmitAnswerRequest { ExamSessionId = session.SessionId, QuestionId = first.Id, SelectedOptionId = first.Options[0].Id });
-        await FinishAsync(session.SessionId);
+        Assert.Equal(3, (await FinishAsync(session.SessionId)).TotalQuestions);
         var closedSession = await StartAsync(closed.Id, candidate.Id);
         await FinishAsync(closedSession.SessionId);
 

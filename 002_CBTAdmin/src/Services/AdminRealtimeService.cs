@@ -10,6 +10,7 @@ namespace CBT.Admin.Services;
 public class AdminRealtimeService : IAdminRealtimeService, IAsyncDisposable
 {
     private readonly ILogger<AdminRealtimeService> _logger;
+    private readonly IUserContextService _userContext;
     private HubConnection? _connection;
 
     public event EventHandler<DeviceStatusDto>? DeviceStatusChanged;
@@ -18,9 +19,10 @@ public class AdminRealtimeService : IAdminRealtimeService, IAsyncDisposable
 
     public bool IsConnected => _connection is { State: HubConnectionState.Connected };
 
-    public AdminRealtimeService(ILogger<AdminRealtimeService> logger)
+    public AdminRealtimeService(ILogger<AdminRealtimeService> logger, IUserContextService userContext)
     {
         _logger = logger;
+        _userContext = userContext;
     }
 
     public async Task ConnectAsync(string serverUrl, CancellationToken cancellationToken = default)
@@ -69,7 +71,7 @@ public class AdminRealtimeService : IAdminRealtimeService, IAsyncDisposable
 
             await _connection.StartAsync(cancellationToken);
 
-            await _connection.InvokeAsync("RegisterAdmin", Environment.MachineName, cancellationToken);
+            await _connection.InvokeAsync("RegisterAdmin", Environment.MachineName, _userContext.AuthToken, cancellationToken);
 
             _logger.LogInformation("AdminRealtimeService connected to {HubUrl}", hubUrl);
         }

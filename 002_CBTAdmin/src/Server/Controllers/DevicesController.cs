@@ -42,9 +42,7 @@ public class DevicesController : ControllerBase
                 return BadRequest(new { success = false, message = "DeviceId is required" });
             }
 
-            var machineName = string.IsNullOrWhiteSpace(request.MachineName)
-                ? Environment.MachineName
-                : request.MachineName;
+            var machineName = request.MachineName ?? string.Empty;
 
             var ipAddress = string.IsNullOrWhiteSpace(request.IPAddress)
                 ? GetClientIpAddress()

@@ -1,3 +1,4 @@
+using System.Text;
 using CBT.Shared.DTOs;
 using CBT.Shared.Models;
 using Microsoft.AspNetCore.SignalR;
@@ -10,15 +11,18 @@ public class ExamHub : Hub
     private readonly ILogger<ExamHub> _logger;
     private readonly IDeviceService _deviceService;
     private readonly DeviceConnectionManager _connectionManager;
+    private readonly IAuthenticationService _authenticationService;
 
     public ExamHub(
         ILogger<ExamHub> logger, 
         IDeviceService deviceService,
-        DeviceConnectionManager connectionManager)
+        DeviceConnectionManager connectionManager,
+        IAuthenticationService authenticationService)
     {
         _logger = logger;
         _deviceService = deviceService;
         _connectionManager = connectionManager;
+        _authenticationService = authenticationService;
     }
 
     public override async Task OnConnectedAsync()
@@ -32,7 +36,7 @@ public class ExamHub : Hub
         _logger.LogInformation("Client disconnected: " + Context.ConnectionId);
         
         var deviceId = _connectionManager.RemoveMapping(Context.ConnectionId);
-        if (!string.IsNullOrWhiteSpace(deviceId))
+        if (!string.IsNullOrWhiteSpace(deviceId) && _connectionManager.GetConnectionIds(deviceId).Count == 0)
         {
             await _deviceService.MarkDeviceDisconnectedAsync(deviceId);
             await Clients.Group("Admins").SendAsync("WebcamStreamStopped", deviceId);
@@ -67,9 +71,7 @@ public class ExamHub : Hub
 
     public async Task<DeviceStatusDto> RegisterDevice(DeviceRegistrationRequest request)
     {
-        var machineName = string.IsNullOrWhiteSpace(request.MachineName)
-            ? Environment.MachineName
-            : request.MachineName;
+        var machineName = request.MachineName ?? string.Empty;
 
         var ipAddress = !string.IsNullOrWhiteSpace(request.IPAddress)
             ? request.IPAddress
@@ -104,32 +106,44 @@ public class ExamHub : Hub
         await Clients.Group("Admins").SendAsync("ClientHeartbeat", sessionId, DateTime.UtcNow);
     }
 
-    public async Task RegisterAdmin(string adminId)
+    public async Task RegisterAdmin(string adminId, string token)
     {
+        // Only a signed-in staff member's login token makes this connection an admin
+        if (!await _authenticationService.ValidateTokenAsync(token) ||
+            Enum.Parse<UserRole>(Encoding.UTF8.GetString(Convert.FromBase64String(token)).Split(':')[^3]) == UserRole.Student)
+        {
+            throw new HubException("Admin sign-in is required.");
+        }
+
+        Context.Items["IsAdmin"] = true;
         await Groups.AddToGroupAsync(Context.ConnectionId, "Admins");
         _logger.LogInformation("Admin " + adminId + " registered");
     }
 
     public async Task BroadcastMessage(string message)
     {
+        RequireAdmin();
         await Clients.Group("Students").SendAsync("ReceiveMessage", message);
     }
 
     // Admin can terminate exam for all students
     public async Task TerminateExam(int sessionId)
     {
+        RequireAdmin();
         await Clients.All.SendAsync("ExamTerminated", sessionId);
     }
 
     // Admin sends time warning
     public async Task SendTimeWarning(int sessionId, int remainingMinutes)
     {
+        RequireAdmin();
         await Clients.All.SendAsync("TimeWarning", sessionId, remainingMinutes);
     }
 
     // Admin sends command to specific device
     public async Task SendCommandToDevice(string deviceId, string command, object? data = null)
     {
+        RequireAdmin();
         _logger.LogInformation("Admin sending command '" + command + "' to device " + deviceId);
         
         var connectionIds = _connectionManager.GetConnectionIds(deviceId);
@@ -142,6 +156,7 @@ public class ExamHub : Hub
     // Admin sends command to all devices
     public async Task SendCommandToAllDevices(string command, object? data = null)
     {
+        RequireAdmin();
         _logger.LogInformation("Admin sending command '" + command + "' to all devices");
         await Clients.Group("Students").SendAsync("ReceiveCommand", command, data);
     }
@@ -149,6 +164,7 @@ public class ExamHub : Hub
     // Admin forces submit for an ongoing exam
     public async Task SubmitOngoingExam(int sessionId)
     {
+        RequireAdmin();
         _logger.LogInformation($"Admin forcing submit for exam session {sessionId}");
         await Clients.All.SendAsync("ForceSubmitExam", sessionId);
     }
@@ -156,6 +172,7 @@ public class ExamHub : Hub
     // Admin forces logout for user (without submitting answers)
     public async Task LogoutOngoingExam(int sessionId)
     {
+        RequireAdmin();
         _logger.LogInformation($"Admin forcing logout for exam session {sessionId}");
         await Clients.All.SendAsync("ForceLogoutExam", sessionId);
     }
@@ -173,12 +190,21 @@ public class ExamHub : Hub
 
     public async Task StopWebcamStream(string deviceId)
     {
+        RequireAdmin();
         _logger.LogInformation("Admin requesting to stop webcam stream for device " + deviceId);
         
         var connectionIds = _connectionManager.GetConnectionIds(deviceId);
         foreach (var connectionId in connectionIds)
         {
             await Clients.Client(connectionId).SendAsync("ReceiveCommand", "StopStreamWebcam", null);
+        }
+    }
+
+    private void RequireAdmin()
+    {
+        if (!Context.Items.ContainsKey("IsAdmin"))
+        {
+            throw new HubException("Admin sign-in is required.");
         }
     }
 

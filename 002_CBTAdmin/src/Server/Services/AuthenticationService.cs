@@ -15,6 +15,7 @@ public class AuthenticationService : IAuthenticationService
     private readonly IUnitOfWork _unitOfWork;
     private readonly ILogger<AuthenticationService> _logger;
     private readonly IDeviceService _deviceService;
+    private static readonly byte[] TokenKey = RandomNumberGenerator.GetBytes(32);
 
     public AuthenticationService(IUnitOfWork unitOfWork, ILogger<AuthenticationService> logger, IDeviceService deviceService)
     {
@@ -192,17 +193,32 @@ public class AuthenticationService : IAuthenticationService
         }
     }
 
-    public Task<bool> ValidateTokenAsync(string token)
+    public async Task<bool> ValidateTokenAsync(string token)
     {
-        return Task.FromResult(!string.IsNullOrEmpty(token));
+        try
+        {
+            // The user info must carry this server's signature and name an active user
+            var tokenData = Encoding.UTF8.GetString(Convert.FromBase64String(token));
+            var signatureStart = tokenData.LastIndexOf(':');
+            if (signatureStart < 0 || tokenData[(signatureStart + 1)..] != Sign(tokenData[..signatureStart])) return false;
+            var user = await _unitOfWork.Users.GetByIdAsync(int.Parse(tokenData.Split(':')[0]));
+            return user != null && user.IsActive;
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
     }
 
     public string GenerateToken(int userId, string username, string role)
     {
-        // Simple token generation (base64 encoded user info)
+        // Base64 encoded user info, signed with a key that lives as long as this server process
         var tokenData = $"{userId}:{username}:{role}:{DateTime.UtcNow.Ticks}";
-        return Convert.ToBase64String(Encoding.UTF8.GetBytes(tokenData));
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(tokenData + ":" + Sign(tokenData)));
     }
+
+    private static string Sign(string tokenData) =>
+        Convert.ToHexString(HMACSHA256.HashData(TokenKey, Encoding.UTF8.GetBytes(tokenData)));
 
     public async Task<bool> ChangePasswordAsync(int userId, string currentPassword, string newPassword)
     {

@@ -23,7 +23,7 @@ public class DeviceConnectionManager
     {
         if (_connectionToDevice.TryRemove(connectionId, out var deviceId))
         {
-            _deviceToConnection.TryRemove(deviceId, out _);
+            _deviceToConnection.TryRemove(new KeyValuePair<string, string>(deviceId, connectionId));
             return deviceId;
         }
 

@@ -571,6 +571,9 @@ namespace CBT.Admin.Server.Services
             var question = await _unitOfWork.Questions.GetByIdAsync(request.QuestionId);
             if (question == null || question.ExamId != session.ExamId) return false;
 
+            var exam = await _unitOfWork.Exams.GetByIdAsync(session.ExamId);
+            if (exam == null || DateTime.UtcNow - session.StartTime > TimeSpan.FromMinutes(exam.DurationMinutes)) return false;
+
             // Check if answer already exists
             var existingAnswer = await _unitOfWork.Answers
                 .FirstOrDefaultAsync(a => a.ExamSessionId == request.ExamSessionId && a.QuestionId == request.QuestionId);
@@ -629,15 +632,18 @@ namespace CBT.Admin.Server.Services
             // Calculate score
             int totalScore = answers.Sum(a => a.MarksObtained);
             int correctAnswers = answers.Count(a => a.IsCorrect);
-            int totalQuestions = answers.Count;
+            int totalQuestions = (await _unitOfWork.ExamSessionQuestions.FindAsync(q => q.ExamSessionId == sessionId)).Count();
 
-            // Update session
-            session.EndTime = DateTime.UtcNow;
-            session.Status = ExamSessionStatus.Submitted;
-            session.Score = totalScore;
-            session.IsPassed = totalScore >= exam.PassingScore;
-            _unitOfWork.ExamSessions.Update(session);
-            await _unitOfWork.SaveChangesAsync();
+            // Update session (a session already submitted keeps its submission)
+            if (session.Status == ExamSessionStatus.InProgress)
+            {
+                session.EndTime = DateTime.UtcNow;
+                session.Status = ExamSessionStatus.Submitted;
+                session.Score = totalScore;
+                session.IsPassed = totalScore >= exam.PassingScore;
+                _unitOfWork.ExamSessions.Update(session);
+                await _unitOfWork.SaveChangesAsync();
+            }
 
             var student = await _unitOfWork.Users.GetByIdAsync(session.StudentId);
 
