@@ -61,4 +61,28 @@ public class TestQuestionImportTests
             File.Delete(xlsx);
         }
     }
+
+    [Fact]
+    public void BlankOptionCell_BeforeTheAnswer_KeepsTheLetterOnItsOption()
+    {
+        var csv = Path.Combine(Path.GetTempPath(), $"questions_{Guid.NewGuid():N}.csv");
+        var viewModel = new ImportQuestionsViewModel(null, new Exam { Id = 1, Title = "Maths" });
+        try
+        {
+            File.WriteAllLines(csv, new[]
+            {
+                "Question Text,Question Type,Marks,Option 1,Option 2,Option 3,Option 4,Correct Answer",
+                "What is 2 + 3?,MultipleChoice,1,,4,5,6,C",
+                "What is 1 + 4?,MultipleChoice,1,3,,5,,C",
+                "What is 1 + 1?,MultipleChoice,1,2,,5,,B"
+            });
+            var questions = ((IList)Call(viewModel, "ParseQuestionFile", csv)!).Cast<object>().ToList();
+            Assert.Equal(new[] { "5", "5" }, questions.Take(2).Select(q => ((List<string>)Get(q, "Options"))[(int)Get(q, "CorrectAnswerIndex")]));
+            Assert.Equal(-1, Get(questions[2], "CorrectAnswerIndex"));
+        }
+        finally
+        {
+            File.Delete(csv);
+        }
+    }
 }

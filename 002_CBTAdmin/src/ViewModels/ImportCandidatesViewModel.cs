@@ -228,6 +228,13 @@ public partial class ImportCandidatesViewModel : ObservableObject
                     continue;
                 }
 
+                if (!string.IsNullOrWhiteSpace(candidate.RegistrationNumber) && validCandidates.Any(c => c.RegistrationNumber.Equals(candidate.RegistrationNumber, StringComparison.OrdinalIgnoreCase)))
+                {
+                    duplicateMessages.Add($"Row {candidate.RowNumber}: Duplicate registration number '{candidate.RegistrationNumber}' in import file.");
+                    DuplicateRows++;
+                    continue;
+                }
+
                 validCandidates.Add(candidate);
                 ValidRows++;
             }
@@ -354,6 +361,7 @@ public partial class ImportCandidatesViewModel : ObservableObject
             var resultMessage = $"Import completed!\n\n" +
                               $"✅ Successfully imported: {savedCount} candidate(s)";
 
+            errorMessages.AddRange(importErrors);
             if (ErrorRows > 0)
             {
                 resultMessage += $"\n❌ Failed: {ErrorRows} candidate(s)";

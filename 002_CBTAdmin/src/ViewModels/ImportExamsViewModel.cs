@@ -385,10 +385,11 @@ namespace CBT.Admin.ViewModels
 
                 foreach (var examData in validExams)
                 {
+                    Exam? exam = null;
                     try
                     {
                         // Create exam
-                        var exam = new Exam
+                        exam = new Exam
                         {
                             Title = examData.Title.Trim(),
                             Description = !string.IsNullOrWhiteSpace(examData.Description) ? examData.Description.Trim() : null,
@@ -457,6 +458,7 @@ namespace CBT.Admin.ViewModels
                             {
                                 errorMessages.Add($"Error creating question '{questionData.QuestionText.Substring(0, Math.Min(50, questionData.QuestionText.Length))}...': {ex.Message}");
                                 Log.Error(ex, "Error creating question for exam {ExamTitle}", examData.Title);
+                                throw;
                             }
                         }
 
@@ -469,6 +471,14 @@ namespace CBT.Admin.ViewModels
                         ErrorExams++;
                         errorMessages.Add($"Error creating exam '{examData.Title}': {ex.Message}");
                         Log.Error(ex, "Error creating exam {ExamTitle}", examData.Title);
+                        // The failed exam leaves nothing behind: its unsaved rows leave the context, an exam already saved is removed with its questions
+                        foreach (var entry in _unitOfWork.Context.ChangeTracker.Entries().Where(e => e.State != Microsoft.EntityFrameworkCore.EntityState.Unchanged).ToList())
+                            entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                        if (exam?.Id > 0)
+                        {
+                            _unitOfWork.Exams.Remove(exam);
+                            await _unitOfWork.SaveChangesAsync();
+                        }
                     }
                 }
 
@@ -619,6 +629,11 @@ namespace CBT.Admin.ViewModels
                             else if (correctAnswer == "C") correctOptionIndex = 2;
                             else if (correctAnswer == "D") correctOptionIndex = 3;
                         }
+
+                        // The letter names an option cell: blank cells before it are skipped, a blank cell named is no answer
+                        if (correctOptionIndex >= 0)
+                            correctOptionIndex = string.IsNullOrWhiteSpace(questionSheet.Cells[qRow, 4 + correctOptionIndex].Value?.ToString())
+                                ? -1 : Enumerable.Range(4, correctOptionIndex).Count(c => !string.IsNullOrWhiteSpace(questionSheet.Cells[qRow, c].Value?.ToString()));
 
                         // Handle True/False questions
                         if (questionType == QuestionType.TrueFalse && correctOptionIndex == -1 && options.Count >= 1)

@@ -215,10 +215,11 @@ public partial class ImportQuestionsViewModel : ObservableObject
 
             foreach (var questionData in questions)
             {
+                Question? question = null;
                 try
                 {
                     // Create question
-                    var question = new Question
+                    question = new Question
                     {
                         ExamId = _exam.Id,
                         QuestionText = questionData.QuestionText,
@@ -279,6 +280,14 @@ public partial class ImportQuestionsViewModel : ObservableObject
                 {
                     errorCount++;
                     errors.Add($"Question '{questionData.QuestionText.Substring(0, Math.Min(50, questionData.QuestionText.Length))}...': {ex.Message}");
+                    // The failed row leaves nothing behind: its unsaved rows leave the context, a question already saved is removed
+                    foreach (var entry in _unitOfWork.Context.ChangeTracker.Entries().Where(e => e.State != Microsoft.EntityFrameworkCore.EntityState.Unchanged).ToList())
+                        entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                    if (question?.Id > 0)
+                    {
+                        _unitOfWork.Questions.Remove(question);
+                        await _unitOfWork.SaveChangesAsync();
+                    }
                 }
             }
 
@@ -291,6 +300,10 @@ public partial class ImportQuestionsViewModel : ObservableObject
                 if (errors.Count <= 5)
                 {
                     resultMessage += $"\n\nErrors:\n{string.Join("\n", errors.Take(5))}";
+                }
+                else
+                {
+                    resultMessage += $"\n\nShowing first 5 errors:\n{string.Join("\n", errors.Take(5))}\n... and {errors.Count - 5} more";
                 }
             }
 
@@ -470,12 +483,17 @@ public partial class ImportQuestionsViewModel : ObservableObject
             marks = 1;
         }
 
-        var options = optionValues
+        var cells = optionValues
             .Select(option => option?.Trim() ?? string.Empty)
+            .ToList();
+        var options = cells
             .Where(option => !string.IsNullOrWhiteSpace(option))
             .ToList();
 
+        // The letter names an option cell: blank cells before it are skipped, a blank cell named is no answer
         int correctAnswerIndex = ParseCorrectAnswerIndex(correctAnswerValue);
+        if (correctAnswerIndex >= 0)
+            correctAnswerIndex = string.IsNullOrWhiteSpace(cells[correctAnswerIndex]) ? -1 : cells.Take(correctAnswerIndex).Count(c => !string.IsNullOrWhiteSpace(c));
 
         if (typeStr == QuestionType.TrueFalse
             && correctAnswerIndex == -1

@@ -159,6 +159,8 @@ public partial class UploadPassportsViewModel : ObservableObject
             }
             
             var results = new List<UploadResult>();
+            var oldPictures = new List<string>();
+            var newPictures = new List<string>();
             
             foreach (var filePath in imageFiles)
             {
@@ -168,7 +170,7 @@ public partial class UploadPassportsViewModel : ObservableObject
                     var fileName = Path.GetFileNameWithoutExtension(filePath);
                     
                     // Extract registration number from filename
-                    var registrationNumber = ExtractRegistrationNumber(fileName);
+                    var registrationNumber = ExtractRegistrationNumber(fileName, candidateDict.ContainsKey);
                     
                     if (string.IsNullOrWhiteSpace(registrationNumber))
                     {
@@ -204,19 +206,11 @@ public partial class UploadPassportsViewModel : ObservableObject
                     // Copy the file to profile pictures folder
                     try
                     {
-                        // Delete old profile picture if it exists
+                        // Old profile picture is deleted once the database points at the new one
                         if (!string.IsNullOrWhiteSpace(candidate.ProfilePictureUrl) &&
                             File.Exists(candidate.ProfilePictureUrl))
                         {
-                            try
-                            {
-                                File.Delete(candidate.ProfilePictureUrl);
-                                Log.Information("Deleted old profile picture: {Path}", candidate.ProfilePictureUrl);
-                            }
-                            catch (Exception ex)
-                            {
-                                Log.Warning(ex, "Failed to delete old profile picture: {Path}", candidate.ProfilePictureUrl);
-                            }
+                            oldPictures.Add(candidate.ProfilePictureUrl);
                         }
                         
                         // Generate destination path with original extension
@@ -226,6 +220,7 @@ public partial class UploadPassportsViewModel : ObservableObject
                         
                         // Copy the image file
                         File.Copy(filePath, destinationPath, overwrite: true);
+                        newPictures.Add(destinationPath);
                         
                         // Update candidate profile picture URL
                         candidate.ProfilePictureUrl = destinationPath;
@@ -282,10 +277,23 @@ public partial class UploadPassportsViewModel : ObservableObject
             {
                 await _unitOfWork.SaveChangesAsync();
                 Log.Information("Successfully uploaded {Count} passport photos", UpdatedCandidates);
+                foreach (var oldPicture in oldPictures.Except(newPictures))
+                {
+                    try
+                    {
+                        File.Delete(oldPicture);
+                        Log.Information("Deleted old profile picture: {Path}", oldPicture);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Warning(ex, "Failed to delete old profile picture: {Path}", oldPicture);
+                    }
+                }
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Error saving passport uploads to database");
+                newPictures.Except(oldPictures).ToList().ForEach(File.Delete);
                 _toastService?.ShowError($"Error saving updates: {ex.Message}", 5);
                 return;
             }
@@ -352,13 +360,19 @@ public partial class UploadPassportsViewModel : ObservableObject
     /// <summary>
     /// Extracts registration number from filename.
     /// </summary>
-    private string? ExtractRegistrationNumber(string fileName)
+    private string? ExtractRegistrationNumber(string fileName, Func<string, bool> isRegistered)
     {
         if (string.IsNullOrWhiteSpace(fileName))
             return null;
         
         // Remove common variations
         var cleaned = fileName.Trim();
+        
+        // A known registration number is taken first: the whole name, or a part split at one separator (it may hold the others)
+        var registered = new[] { '_', ' ', '-', '.', '(' }.SelectMany(separator => cleaned.Split(separator))
+            .Prepend(cleaned).Select(part => part.Trim()).FirstOrDefault(isRegistered);
+        if (registered != null)
+            return registered;
         
         // Try each common separator in turn
         foreach (var separator in new[] { '_', ' ', '-', '.', '(' })
