@@ -1,4 +1,8 @@
+using CBT.Admin.ViewModels;
+using CBT.Data;
+using CBT.Data.UnitOfWork;
 using CBT.Shared.Models;
+using Microsoft.EntityFrameworkCore;
 
 namespace CBT.Tests;
 
@@ -28,5 +32,19 @@ public class CandidateManagementTests : IClassFixture<TestDatabase>
         page.Users.Remove((await page.Users.FindAsync(u => u.Role == UserRole.Candidate)).Single());
         await page.SaveChangesAsync();
         Assert.Null(await _db.CreateUnitOfWork().Users.FirstOrDefaultAsync(u => u.Username == "REG001"));
+    }
+
+    [Fact]
+    public async Task RegistrationNumberLookup_WhenTheDatabaseFails_IsShownAsAFieldError()
+    {
+        // Typing runs the duplicate check in the background: a failing lookup must not escape it
+        var unreachable = new UnitOfWork(new CbtDbContext(new DbContextOptionsBuilder<CbtDbContext>()
+            .UseNpgsql("Host=127.0.0.1;Port=1;Username=postgres;Password=postgres").Options));
+        var dialog = new CandidateDialogViewModel(unreachable) { RegistrationNumber = "REG001" };
+
+        for (var wait = 0; wait < 500 && !dialog.HasRegistrationNumberError; wait++)
+            await Task.Delay(20);
+
+        Assert.StartsWith("Could not check Registration Number", dialog.RegistrationNumberError);
     }
 }

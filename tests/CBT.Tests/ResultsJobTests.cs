@@ -99,7 +99,12 @@ public class ResultsJobTests : IClassFixture<TestDatabase>
             CandidateName = "Ada Obi", RegistrationNumber = "REG1", Email = "ada@example.com", Score = 6, TotalMarks = 7, Percentage = 85.71
         };
         var title = "Drafts " + Guid.NewGuid().ToString("N")[..8];
-        var summary = new TestResultSummaryViewModel { ExamTitle = title, Candidates = new[] { candidate, new CandidateResultViewModel { CandidateName = "No Mail" } } };
+        // a second candidate of the same name gets a draft of their own
+        var namesake = new CandidateResultViewModel
+        {
+            CandidateName = "Ada Obi", RegistrationNumber = "REG2", Email = "ada.obi@example.com", Score = 3, TotalMarks = 7, Percentage = 42.86
+        };
+        var summary = new TestResultSummaryViewModel { ExamTitle = title, Candidates = new[] { candidate, new CandidateResultViewModel { CandidateName = "No Mail" }, namesake } };
         var viewModel = new TestResultBulkEmailViewModel(summary) { BodyTemplate = "Dear {name}, {score} of {total} ({percentage}%)" };
 
         await viewModel.GenerateDraftsCommand.ExecuteAsync(null);
@@ -108,9 +113,11 @@ public class ResultsJobTests : IClassFixture<TestDatabase>
         var folder = Assert.Single(Directory.GetDirectories(root, title + "_*"));
         try
         {
-            var draft = File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "*.eml")));
-            Assert.Contains("To: ada@example.com", draft);
+            var drafts = Directory.GetFiles(folder, "*.eml").Select(File.ReadAllText).ToList();
+            Assert.Equal(2, drafts.Count);
+            var draft = Assert.Single(drafts, d => d.Contains("To: ada@example.com"));
             Assert.Contains("Dear Ada Obi, 6 of 7 (85.71%)", draft);
+            Assert.Contains("Dear Ada Obi, 3 of 7 (42.86%)", Assert.Single(drafts, d => d.Contains("To: ada.obi@example.com")));
         }
         finally
         {

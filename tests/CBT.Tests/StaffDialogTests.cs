@@ -1,4 +1,7 @@
 using CBT.Admin.ViewModels;
+using CBT.Data;
+using CBT.Data.UnitOfWork;
+using Microsoft.EntityFrameworkCore;
 
 namespace CBT.Tests;
 
@@ -19,5 +22,20 @@ public class StaffDialogTests
 
         dialog.ConfirmPassword = "abc123";
         Assert.False(dialog.HasConfirmPasswordError);
+    }
+
+    [Fact]
+    public async Task UsernameAndEmailLookups_WhenTheDatabaseFails_AreShownAsFieldErrors()
+    {
+        // Typing runs the uniqueness lookups in the background: a failing lookup must not escape them
+        var unreachable = new UnitOfWork(new CbtDbContext(new DbContextOptionsBuilder<CbtDbContext>()
+            .UseNpgsql("Host=127.0.0.1;Port=1;Username=postgres;Password=postgres").Options));
+        var dialog = new StaffDialogViewModel(unreachable) { Username = "ada.obi", Email = "ada@example.com" };
+
+        for (var wait = 0; wait < 500 && !(dialog.HasUsernameError && dialog.HasEmailError); wait++)
+            await Task.Delay(20);
+
+        Assert.StartsWith("Could not check username", dialog.UsernameError);
+        Assert.StartsWith("Could not check email", dialog.EmailError);
     }
 }

@@ -288,6 +288,11 @@ public partial class CandidateDialogViewModel : ObservableObject
             RegistrationNumberError = string.Empty;
             HasRegistrationNumberError = false;
         }
+        catch (Exception ex)
+        {
+            RegistrationNumberError = $"Could not check Registration Number: {ex.Message}";
+            HasRegistrationNumberError = true;
+        }
         finally
         {
             if (useSemaphore)
@@ -485,7 +490,7 @@ public partial class CandidateDialogViewModel : ObservableObject
                     }
 
                     var fileExtension = Path.GetExtension(_profilePicturePath);
-                    var newFileName = $"{user.RegistrationNumber ?? user.Username}_{DateTime.Now:yyyyMMddHHmmss}{fileExtension}";
+                    var newFileName = $"{string.Join("_", (user.RegistrationNumber ?? user.Username).Split(Path.GetInvalidFileNameChars()))}_{DateTime.Now:yyyyMMddHHmmss}{fileExtension}";
                     var destinationPath = Path.Combine(picturesDir, newFileName);
                     
                     File.Copy(_profilePicturePath, destinationPath, overwrite: true);
@@ -517,7 +522,7 @@ public partial class CandidateDialogViewModel : ObservableObject
                     ClassName = string.IsNullOrWhiteSpace(ClassName) ? null : ClassName,
                     Role = UserRole.Candidate,
                     IsActive = IsActive,
-                    PasswordHash = HashPassword("Password123"), // Default password
+                    PasswordHash = HashPassword(Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16))), // Random password: candidates sign in by registration number
                     CreatedAt = DateTime.UtcNow
                 };
                 
@@ -534,7 +539,7 @@ public partial class CandidateDialogViewModel : ObservableObject
                     }
 
                     var fileExtension = Path.GetExtension(_profilePicturePath);
-                    var newFileName = $"{user.RegistrationNumber ?? user.Username}_{DateTime.Now:yyyyMMddHHmmss}{fileExtension}";
+                    var newFileName = $"{string.Join("_", (user.RegistrationNumber ?? user.Username).Split(Path.GetInvalidFileNameChars()))}_{DateTime.Now:yyyyMMddHHmmss}{fileExtension}";
                     var destinationPath = Path.Combine(picturesDir, newFileName);
                     
                     File.Copy(_profilePicturePath, destinationPath, overwrite: true);

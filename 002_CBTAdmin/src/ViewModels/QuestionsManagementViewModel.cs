@@ -172,6 +172,12 @@ public partial class QuestionsManagementViewModel : ObservableObject
             try
             {
                 _unitOfWork.Questions.Remove(question);
+                // The questions after it move up one place, so the order stays gapless
+                foreach (var following in Questions.Where(q => q.OrderIndex > question.OrderIndex))
+                {
+                    following.OrderIndex--;
+                    _unitOfWork.Questions.Update(following);
+                }
                 await _unitOfWork.SaveChangesAsync();
                 await LoadQuestionsAsync();
                 _toastService?.ShowSuccess("Question deleted successfully!", 3);

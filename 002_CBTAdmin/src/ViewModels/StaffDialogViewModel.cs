@@ -173,6 +173,11 @@ public partial class StaffDialogViewModel : ObservableObject
             UsernameError = string.Empty;
             HasUsernameError = false;
         }
+        catch (Exception ex)
+        {
+            UsernameError = $"Could not check username: {ex.Message}";
+            HasUsernameError = true;
+        }
         finally
         {
             if (useSemaphore)
@@ -222,6 +227,11 @@ public partial class StaffDialogViewModel : ObservableObject
 
             EmailError = string.Empty;
             HasEmailError = false;
+        }
+        catch (Exception ex)
+        {
+            EmailError = $"Could not check email: {ex.Message}";
+            HasEmailError = true;
         }
         finally
         {

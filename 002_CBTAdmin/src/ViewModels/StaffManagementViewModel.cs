@@ -60,7 +60,7 @@ namespace CBT.Admin.ViewModels
 
         public bool CanGoToPreviousPage => CurrentPage > 1;
         public bool CanGoToNextPage => CurrentPage < TotalPages;
-        public int StartIndex => ((CurrentPage - 1) * PageSize) + 1;
+        public int StartIndex => TotalItems == 0 ? 0 : ((CurrentPage - 1) * PageSize) + 1;
         public int EndIndex => Math.Min(CurrentPage * PageSize, TotalItems);
 
         private ObservableCollection<User> _allStaffMembers = new();
@@ -487,6 +487,16 @@ namespace CBT.Admin.ViewModels
                 return;
             }
 
+            // Teachers cannot change an administrator's status, as they cannot edit one
+            if (_userContextService?.CurrentUser?.Role == UserRole.Teacher && staff.Role == UserRole.Administrator)
+            {
+                CBT.Admin.Services.ModernDialogService.ShowWarning(
+                    "Permission Denied",
+                    "Teacher accounts cannot change the status of admin accounts. Please contact an administrator.",
+                    "OK");
+                return;
+            }
+
             try
             {
                 staff.IsActive = !staff.IsActive;
@@ -496,6 +506,8 @@ namespace CBT.Admin.ViewModels
             }
             catch (System.Exception ex)
             {
+                staff.IsActive = !staff.IsActive;
+                _unitOfWork.Context.Entry(staff).State = EntityState.Detached;
                 System.Windows.MessageBox.Show($"Error updating staff status: {ex.Message}", "Error",
                     System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }

@@ -112,7 +112,7 @@ namespace CBT.Admin.ViewModels
                 foreach (var recipient in targets)
                 {
                     var messageBody = PersonaliseMessage(BodyTemplate, recipient);
-                    var filePath = Path.Combine(targetFolder, SafeFileName(recipient.Name ?? recipient.RegistrationNumber ?? "recipient") + ".eml");
+                    var filePath = Path.Combine(targetFolder, $"{targets.IndexOf(recipient) + 1}_" + SafeFileName(recipient.Name ?? recipient.RegistrationNumber ?? "recipient") + ".eml");
 
                     var content = new StringBuilder();
                     content.AppendLine($"Subject: {Subject}");

@@ -336,6 +336,8 @@ public partial class UserManagementViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            user.IsActive = !user.IsActive;
+            _unitOfWork.Context.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
             MessageBox.Show(
                 $"Error updating user status: {ex.Message}",
                 "Error",
@@ -501,7 +503,7 @@ public partial class UserManagementViewModel : ObservableObject
 
     public bool CanGoToPreviousPage => CurrentPage > 1;
     public bool CanGoToNextPage => CurrentPage < TotalPages;
-    public int StartIndex => (CurrentPage - 1) * PageSize + 1;
+    public int StartIndex => TotalItems == 0 ? 0 : (CurrentPage - 1) * PageSize + 1;
     public int EndIndex => Math.Min(CurrentPage * PageSize, TotalItems);
 
     private void UpdateAvailableClassNames()

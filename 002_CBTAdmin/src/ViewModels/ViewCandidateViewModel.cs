@@ -73,8 +73,10 @@ public partial class ViewCandidateViewModel : ObservableObject
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Windows.MessageBox.Show($"Error loading candidate details: {ex.Message}", "Error",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
         finally
         {
