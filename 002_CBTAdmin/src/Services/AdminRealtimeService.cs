@@ -67,6 +67,10 @@ public class AdminRealtimeService : IAdminRealtimeService, IAsyncDisposable
                 await Task.CompletedTask;
             };
 
+            // The hub's admin group is per connection: register again on each reconnected connection
+            var connection = _connection;
+            connection.Reconnected += _ => connection.InvokeAsync("RegisterAdmin", Environment.MachineName);
+
             await _connection.StartAsync(cancellationToken);
 
             await _connection.InvokeAsync("RegisterAdmin", Environment.MachineName, cancellationToken);
