@@ -63,7 +63,7 @@ namespace CBT.Admin.Services
                     return defaultValue;
                 }
 
-                return ConvertValue<T>(setting.SettingValue, setting.DataType);
+                return ConvertValue<T>(setting.SettingValue, setting.DataType, defaultValue);
             }
             catch (Exception ex)
             {
@@ -244,7 +244,7 @@ namespace CBT.Admin.Services
             return System.Text.Json.JsonSerializer.Serialize(value);
         }
 
-        private static T? ConvertValue<T>(string value, string dataType)
+        private static T? ConvertValue<T>(string value, string dataType, T? defaultValue)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return default;
@@ -279,7 +279,7 @@ namespace CBT.Admin.Services
             catch (Exception ex)
             {
                 Log.Warning(ex, "Error converting setting value '{Value}' to type {Type}", value, type.Name);
-                return default;
+                return defaultValue;
             }
         }
 

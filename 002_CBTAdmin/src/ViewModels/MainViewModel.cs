@@ -253,10 +253,11 @@ namespace CBT.Admin.ViewModels
                     }
 
                     // Reconnect signalr hub
-                    try { await _realtimeService.ConnectAsync(NormalizeHubUrl()); } catch (Exception signalRex) { }
+                    var startFailed = false;
+                    try { await _realtimeService.ConnectAsync(NormalizeHubUrl()); } catch (Exception signalRex) { startFailed = true; _toastService.ShowError($"Server started, but realtime updates are not connected: {signalRex.Message}", duration: 5); }
 
                     // Connect to shared DB and reset connection flags
-                    try { await _deviceService.ResetAllConnectionsAsync(); } catch (Exception dbResetEx) { }
+                    try { await _deviceService.ResetAllConnectionsAsync(); } catch (Exception dbResetEx) { startFailed = true; _toastService.ShowError($"Server started, but device connection states were not reset: {dbResetEx.Message}", duration: 5); }
 
                     // Update monitoring UI state
                     _monitoringViewModel.IsServerRunning = true;
@@ -267,8 +268,9 @@ namespace CBT.Admin.ViewModels
                     ConnectedClients = _monitoringViewModel.ConnectedDevices;
                     _dashboardViewModel.DeviceConnected = ConnectedClients;
                     
-                    // Show success toast
-                    _toastService.ShowSuccess("Server started successfully!", duration: 3);
+                    // Show success toast when every step succeeded
+                    if (!startFailed)
+                        _toastService.ShowSuccess("Server started successfully!", duration: 3);
                 }
                 else
                 {
@@ -316,12 +318,15 @@ namespace CBT.Admin.ViewModels
                     }
 
                     // Mark all devices as disconnected
+                    var stopFailed = false;
                     try
                     {
                         await _deviceService.ResetAllConnectionsAsync();
                     }
                     catch (Exception dbResetEx)
                     {
+                        stopFailed = true;
+                        _toastService.ShowError($"Server stopped, but devices were not marked disconnected: {dbResetEx.Message}", duration: 5);
                     }
 
                     // Update monitoring UI state
@@ -333,8 +338,9 @@ namespace CBT.Admin.ViewModels
                     ConnectedClients = _monitoringViewModel.ConnectedDevices;
                     _dashboardViewModel.DeviceConnected = ConnectedClients;
                     
-                    // Show success toast
-                    _toastService.ShowInfo("Server stopped successfully!", duration: 3);
+                    // Show success toast when every step succeeded
+                    if (!stopFailed)
+                        _toastService.ShowInfo("Server stopped successfully!", duration: 3);
                 }
                 else
                 {
@@ -378,10 +384,10 @@ namespace CBT.Admin.ViewModels
 
                 // Refresh settings
                 var loadServerMethod = typeof(SettingsServerViewModel).GetMethod("LoadServerSettingsAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                loadServerMethod?.Invoke(_settingsServerViewModel, null);
+                if (loadServerMethod?.Invoke(_settingsServerViewModel, null) is Task loadServer) await loadServer;
                 
                 var loadSMSMethod = typeof(SettingsSMSViewModel).GetMethod("LoadSettingsAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                loadSMSMethod?.Invoke(_settingsSMSViewModel, null);
+                if (loadSMSMethod?.Invoke(_settingsSMSViewModel, null) is Task loadSMS) await loadSMS;
 
                 _toastService.ShowSuccess("Application data synchronized successfully.", 3);
             }

@@ -834,8 +834,8 @@ public partial class MonitoringViewModel : ObservableObject
                     System.Diagnostics.Debug.WriteLine($"[MonitoringViewModel] Auto-refresh timer fired at: {timestamp:yyyy-MM-dd HH:mm:ss.fff}");
                     await LoadDevicesAsync();
                     await LoadActiveSessionsAsync();
-                    // Also refresh summary statistics (use cached _allDevices, no need for semaphore)
-                    await LoadSummaryStatisticsAsync(useSemaphore: false);
+                    // Also refresh summary statistics (its session query shares the unit of work: take the semaphore)
+                    await LoadSummaryStatisticsAsync();
                 }
                 catch (Exception ex)
                 {
@@ -928,7 +928,7 @@ public partial class MonitoringViewModel : ObservableObject
             var recentThreshold = DateTime.UtcNow.AddMinutes(-2);
             var previousConnected = ConnectedDevices;
             var connectedDevices = value 
-                ? _allDevices.Count(d => d.LastSeen.HasValue && d.LastSeen.Value >= recentThreshold)
+                ? _allDevices.Count(d => d.IsActive && d.LastSeen.HasValue && d.LastSeen.Value >= recentThreshold)
                 : 0;
             ConnectedDevices = connectedDevices;
             // Notify the server dashboard when the count changes

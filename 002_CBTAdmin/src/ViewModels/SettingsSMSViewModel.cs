@@ -82,6 +82,7 @@ public partial class SettingsSMSViewModel : ObservableObject
     {
         // Generate a unique key for the new template
         var existingCustomTemplates = Templates.Count(t => t.Key.StartsWith("Custom", StringComparison.OrdinalIgnoreCase));
+        while (Templates.Any(t => t.Key == $"Custom_{existingCustomTemplates + 1}")) existingCustomTemplates++;
         var newKey = $"Custom_{existingCustomTemplates + 1}";
         var newTemplate = new SmsTemplateViewModel
         {

@@ -372,10 +372,10 @@ namespace CBT.Admin.ViewModels
                         "SchoolEdgeCBT", "Logos");
                     Directory.CreateDirectory(logoDirectory);
 
-                    // Copy logo file to the logos directory
+                    // Copy logo file to the logos directory, under a new name: the saved logo stays until 'Update'
                     var fileName = Path.GetFileName(selectedFilePath);
                     var fileExtension = Path.GetExtension(fileName);
-                    var logoDestinationPath = Path.Combine(logoDirectory, $"logo{fileExtension}");
+                    var logoDestinationPath = Path.Combine(logoDirectory, $"logo_{Guid.NewGuid():N}{fileExtension}");
 
                     // Copy file (overwrite if exists)
                     File.Copy(selectedFilePath, logoDestinationPath, true);

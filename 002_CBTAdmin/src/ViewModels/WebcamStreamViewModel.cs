@@ -135,6 +135,8 @@ public partial class WebcamStreamViewModel : ObservableObject, IDisposable
             }
 
             StatusMessage = "Stream stopped";
+            _frameTimer.Stop();
+            lock (_frameLock) _lastFrame = null;
             CurrentFrame = null;
         }
         catch (Exception ex)
@@ -207,6 +209,8 @@ public partial class WebcamStreamViewModel : ObservableObject, IDisposable
         {
             IsStreaming = false;
             StatusMessage = "Stream stopped by client";
+            _frameTimer.Stop();
+            lock (_frameLock) _lastFrame = null;
             CurrentFrame = null;
         });
     }

@@ -283,8 +283,8 @@ namespace CBT.Admin.Views
             // Wait a moment to show 100%
             await System.Threading.Tasks.Task.Delay(500);
             
-            // Fade out
-            await Dispatcher.InvokeAsync(async () =>
+            // Fade out (await the fade itself, not only its dispatch)
+            await await Dispatcher.InvokeAsync(async () =>
             {
                 var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.3));
                 fadeOut.Completed += (s, e) =>

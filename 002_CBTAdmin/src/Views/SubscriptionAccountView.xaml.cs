@@ -76,17 +76,19 @@ namespace CBT.Admin.Views
                         MessageBoxButton.OK,
                         MessageBoxImage.Error);
                     
-                    // Re-enable button and reset state on error
-                    if (sender is Button button)
-                    {
-                        button.IsEnabled = true;
-                    }
-                    
                     // Reset view model state to allow retry
                     if (viewModel != null)
                     {
                         viewModel.ShowRetryButton = true;
                         viewModel.IsLoading = false;
+                    }
+                }
+                finally
+                {
+                    // Re-enable button so the user can retry again
+                    if (sender is Button button)
+                    {
+                        button.IsEnabled = true;
                     }
                 }
             }

@@ -12,6 +12,7 @@ namespace CBT.Admin.Views
         private CancellationTokenSource? _cancellationTokenSource;
         private string? _installerPath;
         private bool _downloadCompleted = false;
+        private bool _closed = false;
 
         public string LatestVersion { get; set; }
         public string DownloadUrl { get; set; }
@@ -58,6 +59,7 @@ namespace CBT.Admin.Views
                 {
                     await Dispatcher.InvokeAsync(() =>
                     {
+                        if (_closed) return; // Cancel or the title bar already closed the window
                         DialogResult = false;
                         Close();
                     });
@@ -141,6 +143,8 @@ namespace CBT.Admin.Views
 
         protected override void OnClosed(EventArgs e)
         {
+            _closed = true;
+            _cancellationTokenSource?.Cancel();
             _cancellationTokenSource?.Dispose();
             base.OnClosed(e);
         }
