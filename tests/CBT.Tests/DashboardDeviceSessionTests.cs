@@ -64,7 +64,10 @@ public class DashboardDeviceSessionTests : IClassFixture<TestDatabase>
             }
         });
 
-        var realtime = new AdminRealtimeService(NullLogger<AdminRealtimeService>.Instance);
+        // the admin signed in as the login window does it
+        var login = await new AuthenticationService(_db.CreateUnitOfWork(), NullLogger<AuthenticationService>.Instance, new DeviceService(_db.CreateUnitOfWork(), NullLogger<DeviceService>.Instance))
+            .AuthenticateAsync(new LoginRequest { Username = "admin", Password = "Admin@123" });
+        var realtime = new AdminRealtimeService(NullLogger<AdminRealtimeService>.Instance, new SignedIn(login.Token));
         await realtime.ConnectAsync($"http://127.0.0.1:{((IPEndPoint)relay.LocalEndpoint).Port}");
         lock (links) links.ForEach(link => link.Close());
         for (var waited = 0; realtime.IsConnected && waited < 100; waited++)
@@ -89,5 +92,14 @@ public class DashboardDeviceSessionTests : IClassFixture<TestDatabase>
         relay.Stop();
         await server.StopAsync();
         Assert.Null(notified);
+    }
+
+    private sealed class SignedIn(string? token) : IUserContextService
+    {
+        public UserDto? CurrentUser => null;
+        public string? AuthToken => token;
+        public bool IsAuthenticated => true;
+        public void SetUser(UserDto user, string? token = null) { }
+        public void ClearUser() { }
     }
 }

@@ -71,7 +71,7 @@ public class AdminRealtimeService : IAdminRealtimeService, IAsyncDisposable
 
             // The hub's admin group is per connection: register again on each reconnected connection
             var connection = _connection;
-            connection.Reconnected += _ => connection.InvokeAsync("RegisterAdmin", Environment.MachineName);
+            connection.Reconnected += _ => connection.InvokeAsync("RegisterAdmin", Environment.MachineName, _userContext.AuthToken);
 
             await _connection.StartAsync(cancellationToken);
 

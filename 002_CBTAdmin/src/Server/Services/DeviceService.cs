@@ -238,6 +238,7 @@ namespace CBT.Admin.Server.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error resetting device connections");
+                throw;
             }
         }
     }
