@@ -72,7 +72,7 @@ public abstract class ServerTestBase : IClassFixture<TestDatabase>, IAsyncLifeti
             Role = UserRole.Candidate,
             IsActive = true,
             CenterId = centerId,
-            PasswordHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("Password123"))),
+            PasswordHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(Guid.NewGuid().ToString()))),
             CreatedAt = DateTime.UtcNow
         };
         var uow = Db.CreateUnitOfWork();
