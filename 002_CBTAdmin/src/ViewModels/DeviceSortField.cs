@@ -1,18 +1,5 @@
 namespace CBT.Admin.ViewModels
 {
-    public enum AccreditationStatusFilter
-    {
-        All,
-        Pending,
-        Accredited
-    }
-
-    public enum SortDirection
-    {
-        Ascending,
-        Descending
-    }
-
     public enum DeviceSortField
     {
         DeviceName,

@@ -1,0 +1,9 @@
+namespace CBT.Admin.ViewModels
+{
+    public enum AccreditationStatusFilter
+    {
+        All,
+        Pending,
+        Accredited
+    }
+}

@@ -1,0 +1,8 @@
+namespace CBT.Admin.ViewModels
+{
+    public enum SortDirection
+    {
+        Ascending,
+        Descending
+    }
+}
