@@ -18,9 +18,9 @@ namespace CBT.Admin.Server.Controllers
     {
         private readonly IExamService _examService;
         private readonly IUnitOfWork _unitOfWork;
-        private readonly Microsoft.Extensions.Logging.ILogger<ExamsController> _logger;
+        private readonly ILogger<ExamsController> _logger;
 
-        public ExamsController(IExamService examService, IUnitOfWork unitOfWork, Microsoft.Extensions.Logging.ILogger<ExamsController> logger)
+        public ExamsController(IExamService examService, IUnitOfWork unitOfWork, ILogger<ExamsController> logger)
         {
             _examService = examService;
             _unitOfWork = unitOfWork;
