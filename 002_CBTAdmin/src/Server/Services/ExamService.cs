@@ -468,11 +468,11 @@ namespace CBT.Admin.Server.Services
             for (var i = 0; i < selectedQuestions.Count; i++)
             {
                 selectedQuestions[i].OrderIndex = i + 1;
-                if (selectedQuestions[i].Options != null && selectedQuestions[i].Options!.Count > 0)
+                if (selectedQuestions[i].Options != null && selectedQuestions[i].Options.Count > 0)
                 {
-                    for (var j = 0; j < selectedQuestions[i].Options!.Count; j++)
+                    for (var j = 0; j < selectedQuestions[i].Options.Count; j++)
                     {
-                        selectedQuestions[i].Options![j].OrderIndex = j + 1;
+                        selectedQuestions[i].Options[j].OrderIndex = j + 1;
                     }
                 }
             }
@@ -514,7 +514,7 @@ namespace CBT.Admin.Server.Services
                 {
                     try
                     {
-                        var optionOrder = System.Text.Json.JsonSerializer.Deserialize<List<int>>(assignment.OptionOrderJson!);
+                        var optionOrder = System.Text.Json.JsonSerializer.Deserialize<List<int>>(assignment.OptionOrderJson);
                         if (optionOrder != null && optionOrder.Count > 0)
                         {
                             questionClone.Options = questionClone.Options
@@ -917,7 +917,7 @@ namespace CBT.Admin.Server.Services
 
             try
             {
-                var ordering = System.Text.Json.JsonSerializer.Deserialize<List<int>>(assignment.OptionOrderJson!);
+                var ordering = System.Text.Json.JsonSerializer.Deserialize<List<int>>(assignment.OptionOrderJson);
                 if (ordering == null || ordering.Count == 0)
                 {
                     return option.OrderIndex;
