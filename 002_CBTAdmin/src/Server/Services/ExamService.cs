@@ -653,7 +653,7 @@ namespace CBT.Admin.Server.Services
                 ExamTitle = exam.Title,
                 Score = totalScore,
                 TotalMarks = session.TotalMarks ?? 0,
-                Percentage = (double)(session.TotalMarks ?? 0) > 0
+                Percentage = (session.TotalMarks ?? 0) > 0
                     ? (totalScore / (double)(session.TotalMarks ?? 0)) * 100
                     : 0,
                 IsPassed = session.IsPassed,
