@@ -219,21 +219,18 @@ namespace CBT.Admin.Server.Services
         {
             try
             {
-                if (_unitOfWork is UnitOfWork unitOfWork)
+                var context = _unitOfWork.Context;
+                var allDevices = await context.Devices.ToListAsync();
+
+                foreach (var device in allDevices)
                 {
-                    var context = unitOfWork.Context;
-                    var allDevices = await context.Devices.ToListAsync();
-
-                    foreach (var device in allDevices)
-                    {
-                        device.IsActive = false;
-                        device.LastSeen = null;
-                        device.ModifiedAt = DateTime.UtcNow;
-                    }
-
-                    await context.SaveChangesAsync();
-                    _logger.LogInformation("Reset all device connections to disconnected state");
+                    device.IsActive = false;
+                    device.LastSeen = null;
+                    device.ModifiedAt = DateTime.UtcNow;
                 }
+
+                await context.SaveChangesAsync();
+                _logger.LogInformation("Reset all device connections to disconnected state");
             }
             catch (Exception ex)
             {

@@ -723,12 +723,7 @@ namespace CBT.Admin.Server.Services
 
         public async Task<ExamCorrectionsDto?> GetExamCorrectionsAsync(int sessionId, int studentId)
         {
-            if (_unitOfWork is not UnitOfWork concreteUnitOfWork)
-            {
-                throw new InvalidOperationException("ExamService requires UnitOfWork implementation with DbContext access.");
-            }
-
-            var context = concreteUnitOfWork.Context;
+            var context = _unitOfWork.Context;
 
             var session = await context.ExamSessions
                 .AsNoTracking()
