@@ -125,9 +125,6 @@ public partial class MonitoringViewModel : ObservableObject
             // This is important when other processes (like Server.exe) have updated the database
             if (_unitOfWork != null)
             {
-                // Get database timestamp context for logging
-                var queryStartTime = DateTime.Now;
-                
                 // Clear any cached data
                 if (_unitOfWork is CBT.Data.UnitOfWork.UnitOfWork uow)
                 {
@@ -830,8 +827,7 @@ public partial class MonitoringViewModel : ObservableObject
                 {
                     // Call LoadDevicesAsync directly - it uses a proper semaphore
                     // This ensures DevicePage data is updated immediately after database changes
-                    var timestamp = DateTime.Now;
-                    System.Diagnostics.Debug.WriteLine($"[MonitoringViewModel] Auto-refresh timer fired at: {timestamp:yyyy-MM-dd HH:mm:ss.fff}");
+                    System.Diagnostics.Debug.WriteLine($"[MonitoringViewModel] Auto-refresh timer fired at: {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}");
                     await LoadDevicesAsync();
                     await LoadActiveSessionsAsync();
                     // Also refresh summary statistics (its session query shares the unit of work: take the semaphore)
