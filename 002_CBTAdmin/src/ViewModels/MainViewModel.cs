@@ -313,7 +313,7 @@ namespace CBT.Admin.ViewModels
                     {
                         await _realtimeService.DisconnectAsync();
                     }
-                    catch (Exception signalREx)
+                    catch (Exception)
                     {
                     }
 
