@@ -570,12 +570,11 @@ namespace CBT.Admin.ViewModels
                         CandidateTotal = candidates.Count;
 
                         // Class - unique classes from candidates
-                        var classes = candidates
+                        CandidateClassCount = candidates
                             .Where(c => !string.IsNullOrWhiteSpace(c.ClassName))
                             .Select(c => c.ClassName)
                             .Distinct()
                             .Count();
-                        CandidateClassCount = classes;
 
                         // Device Stats
                         DeviceTotal = devices.Count;
