@@ -43,10 +43,10 @@ public partial class App : Application
         await Task.Delay(100);
 
         // Add exception handling FIRST - right from the start
-        AppDomain.CurrentDomain.UnhandledException += (s, ex) =>
+        AppDomain.CurrentDomain.UnhandledException += (s, args) =>
         {
             MessageBox.Show(
-                $"Fatal Error: {((Exception)ex.ExceptionObject).Message}\n\n{((Exception)ex.ExceptionObject).StackTrace}", 
+                $"Fatal Error: {((Exception)args.ExceptionObject).Message}\n\n{((Exception)args.ExceptionObject).StackTrace}", 
                 "Application Error", 
                 MessageBoxButton.OK, 
                 MessageBoxImage.Error);
@@ -54,15 +54,15 @@ public partial class App : Application
         };
         
         // Also add dispatcher exception handler
-        this.DispatcherUnhandledException += (s, ex) =>
+        this.DispatcherUnhandledException += (s, args) =>
         {
             MessageBox.Show(
-                $"Error: {ex.Exception.Message}\n\n{ex.Exception.StackTrace}", 
+                $"Error: {args.Exception.Message}\n\n{args.Exception.StackTrace}", 
                 "Application Error", 
                 MessageBoxButton.OK, 
                 MessageBoxImage.Error);
             // Don't close splash here - let it continue
-            ex.Handled = true;
+            args.Handled = true;
         };
 
         try
