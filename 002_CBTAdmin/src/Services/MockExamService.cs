@@ -79,7 +79,7 @@ namespace CBT.Admin.Services
             var questions = (await GetExamQuestionsAsync(examId, true)).ToList();
             
             // Limit to a reasonable number of questions (10) instead of ALL of them
-            var sessionQuestions = questions.Take(questions.Count > 0 ? Math.Min(questions.Count, 10) : 0).ToList();
+            var sessionQuestions = questions.Take(10).ToList();
             
             var state = new ExamSessionStateDto 
             { 
