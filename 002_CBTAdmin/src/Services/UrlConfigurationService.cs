@@ -16,7 +16,7 @@ namespace CBT.Admin.Services
         
         public static string DefaultBaseUrl => DEFAULT_BASE_URL;
         
-        public static string DefaultLoginUrl => "https://cbt-cloud.example/login";
+        public static string DefaultLoginUrl => $"{DEFAULT_BASE_URL}/login";
 
         /// <summary>
         /// Gets the login URL based on configured base URL
