@@ -1,5 +1,4 @@
 using System;
-using CBT.Admin;
 
 namespace CBT.Admin.ViewModels;
 

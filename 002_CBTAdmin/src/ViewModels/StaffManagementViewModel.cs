@@ -6,7 +6,6 @@ using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CBT.Admin.ViewModels;
 using CBT.Admin.Views;
 using CBT.Data.UnitOfWork;
 using CBT.Shared.Models;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CBT.Admin.Services;
-using CBT.Admin.ViewModels;
 
 namespace CBT.Admin.ViewModels
 {

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using CBT.Admin.Services;
 using CBT.Data.UnitOfWork;
 using CBT.Shared.Models;
-using CBT.Admin.ViewModels;
 
 namespace CBT.Admin.ViewModels
 {

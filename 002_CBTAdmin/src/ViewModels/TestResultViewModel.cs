@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
-using CbtDbContext = CBT.Data.CbtDbContext;
 
 namespace CBT.Admin.ViewModels
 {
