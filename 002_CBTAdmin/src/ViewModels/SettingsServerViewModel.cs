@@ -173,7 +173,7 @@ namespace CBT.Admin.ViewModels
                     LogoPath = LogoUrl;
 
                     // Load logo image if path exists
-                    if (!string.IsNullOrWhiteSpace(LogoUrl) && System.IO.File.Exists(LogoUrl))
+                    if (!string.IsNullOrWhiteSpace(LogoUrl) && File.Exists(LogoUrl))
                     {
                         LoadLogoImage(LogoUrl);
                     }

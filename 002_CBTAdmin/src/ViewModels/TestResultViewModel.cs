@@ -117,8 +117,8 @@ namespace CBT.Admin.ViewModels
                     .AsNoTracking()
                     .Include(s => s.Exam)
                     .Include(s => s.Student)
-                    .Where(s => s.Status == CBT.Shared.Models.ExamSessionStatus.Submitted ||
-                                s.Status == CBT.Shared.Models.ExamSessionStatus.Graded)
+                    .Where(s => s.Status == ExamSessionStatus.Submitted ||
+                                s.Status == ExamSessionStatus.Graded)
                     .OrderByDescending(s => s.SubmittedTime ?? s.EndTime ?? s.StartTime)
                     .ToListAsync();
 

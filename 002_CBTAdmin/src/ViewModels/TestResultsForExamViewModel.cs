@@ -271,9 +271,9 @@ namespace CBT.Admin.ViewModels
                     _examTotalMarks,
                     _examPassingScore);
 
-                var window = new CBT.Admin.Views.ManualGradingWindow(viewModel)
+                var window = new ManualGradingWindow(viewModel)
                 {
-                    Owner = System.Windows.Application.Current?.MainWindow
+                    Owner = Application.Current?.MainWindow
                 };
 
                 viewModel.RequestClose += (_, result) =>
