@@ -324,10 +324,10 @@ namespace CBT.Admin.ViewModels
                     userContextService!);
 
                 var dialog = new EditAccountDialog(dialogViewModel);
-                var mainWindow = System.Windows.Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w != dialog) ?? System.Windows.Application.Current?.MainWindow;
-                if (mainWindow != null && mainWindow != dialog)
+                var ownerWindow = System.Windows.Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w != dialog) ?? System.Windows.Application.Current?.MainWindow;
+                if (ownerWindow != null && ownerWindow != dialog)
                 {
-                    dialog.Owner = mainWindow;
+                    dialog.Owner = ownerWindow;
                 }
                 dialog.ShowDialog();
 
