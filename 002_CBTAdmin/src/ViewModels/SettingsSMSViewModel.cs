@@ -139,7 +139,7 @@ public partial class SettingsSMSViewModel : ObservableObject
                 selectedIndex = Templates.Count - 1;
             }
             SelectedTemplate = Templates[selectedIndex];
-}
+        }
     }
 
     /// <summary>
@@ -165,7 +165,7 @@ public partial class SettingsSMSViewModel : ObservableObject
 
             dialog.ShowDialog();
         });
-}
+    }
 
     [RelayCommand]
     private async Task LoadSettingsAsync()
@@ -234,7 +234,7 @@ public partial class SettingsSMSViewModel : ObservableObject
       {
         _toastService?.ShowError("System settings service is not available.");
         return;
-}
+      }
 
       var currentUser = _userContextService?.CurrentUser;
       if (currentUser == null)
