@@ -15,12 +15,12 @@ public class ManualGradingButtonBackgroundConverter : IValueConverter
     /// <summary>
     /// Color for graded items (blue)
     /// </summary>
-    public Brush PendingBrush { get; set; } = CreateBrush("#2563EB");
+    public Brush GradedBrush { get; set; } = CreateBrush("#2563EB");
     
     /// <summary>
     /// Color for ungraded items (orange)
     /// </summary>
-    public Brush CompletedBrush { get; set; } = CreateBrush("#FB923C");
+    public Brush UngradedBrush { get; set; } = CreateBrush("#FB923C");
     
     private static SolidColorBrush CreateBrush(string hex)
     {
@@ -34,7 +34,7 @@ public class ManualGradingButtonBackgroundConverter : IValueConverter
         // IsGraded = true means graded (should show blue)
         // IsGraded = false means not graded (should show orange)
         bool isGraded = value is bool b && b;
-        return !isGraded ? CompletedBrush : PendingBrush;
+        return !isGraded ? UngradedBrush : GradedBrush;
     }
     
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

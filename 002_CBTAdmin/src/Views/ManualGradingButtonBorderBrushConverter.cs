@@ -15,12 +15,12 @@ public class ManualGradingButtonBorderBrushConverter : IValueConverter
     /// <summary>
     /// Border color for graded items when selected (transparent, matches background)
     /// </summary>
-    public Brush PendingBrush { get; set; } = Brushes.Transparent;
+    public Brush GradedBrush { get; set; } = Brushes.Transparent;
     
     /// <summary>
     /// Border color for ungraded items when selected (orange)
     /// </summary>
-    public Brush CompletedBrush { get; set; } = CreateBrush("#FB923C");
+    public Brush UngradedBrush { get; set; } = CreateBrush("#FB923C");
     
     private static SolidColorBrush CreateBrush(string hex)
     {
@@ -32,7 +32,7 @@ public class ManualGradingButtonBorderBrushConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         bool isGraded = value is bool b && b;
-        return !isGraded ? CompletedBrush : PendingBrush;
+        return !isGraded ? UngradedBrush : GradedBrush;
     }
     
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
