@@ -56,7 +56,7 @@ namespace CBT.Admin.Views
     /// <summary>
     /// Converts null/empty to a boolean (true when a value is present, for empty state display)
     /// </summary>
-    public class NullToVisibilityConverter : IValueConverter
+    public class NullToBooleanConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
