@@ -7,7 +7,7 @@ using WpfApplication = System.Windows.Application;
 namespace CBT.Admin.Views
 {
     /// <summary>
-    /// MonitoringView.xaml 的交互逻辑
+    /// Interaction logic for MonitoringView.xaml
     /// </summary>
     public partial class MonitoringView : UserControl
     {
