@@ -873,13 +873,13 @@ namespace CBT.Admin.ViewModels
             if (string.IsNullOrWhiteSpace(text))
                 return string.Empty;
 
-            var bytes = new System.Text.StringBuilder(text.Length);
+            var builder = new System.Text.StringBuilder(text.Length);
             foreach (var ch in text)
             {
                 if (!char.IsWhiteSpace(ch))
-                    bytes.Append(char.ToUpperInvariant(ch));
+                    builder.Append(char.ToUpperInvariant(ch));
             }
-            return bytes.ToString();
+            return builder.ToString();
         }
 
         private static string Truncate(string? value, int maxLength)
