@@ -823,7 +823,6 @@ namespace CBT.Admin.ViewModels
             }
 
             var seenQuestions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var uniqueQuestionMap = new Dictionary<string, QuestionImportData>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var question in questions)
             {
@@ -842,7 +841,6 @@ namespace CBT.Admin.ViewModels
                 }
 
                 seenQuestions.Add(normalizedQuestion);
-                uniqueQuestionMap[normalizedQuestion] = question;
                 result.UniqueQuestions.Add(question);
             }
 
