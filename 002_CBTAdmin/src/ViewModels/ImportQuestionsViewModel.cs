@@ -477,7 +477,7 @@ public partial class ImportQuestionsViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(questionText) || questionText.StartsWith("//"))
             return null;
 
-        var typeStr = ParseQuestionType(typeValue);
+        var questionType = ParseQuestionType(typeValue);
         if (!int.TryParse(marksValue?.Trim(), out int marks))
         {
             marks = 1;
@@ -495,7 +495,7 @@ public partial class ImportQuestionsViewModel : ObservableObject
         if (correctAnswerIndex >= 0)
             correctAnswerIndex = string.IsNullOrWhiteSpace(cells[correctAnswerIndex]) ? -1 : cells.Take(correctAnswerIndex).Count(c => !string.IsNullOrWhiteSpace(c));
 
-        if (typeStr == QuestionType.TrueFalse
+        if (questionType == QuestionType.TrueFalse
             && correctAnswerIndex == -1
             && options.Count >= 1
             && options[0].Equals("True", StringComparison.OrdinalIgnoreCase))
@@ -506,7 +506,7 @@ public partial class ImportQuestionsViewModel : ObservableObject
         return new QuestionImportData
         {
             QuestionText = questionText,
-            QuestionType = typeStr,
+            QuestionType = questionType,
             Marks = marks,
             Options = options,
             CorrectAnswerIndex = correctAnswerIndex,
