@@ -383,14 +383,13 @@ public partial class QuestionDialogViewModel : ObservableObject
                 var existingQuestions = await _unitOfWork.Questions.FindAsync(q => q.ExamId == _exam.Id);
                 var maxOrderIndex = existingQuestions.Any() ? Math.Max(1, existingQuestions.Max(q => q.OrderIndex) + 1) : 1;
 
-                var safeOrderIndex = Math.Max(1, maxOrderIndex);
                 question = new Question
                 {
                     ExamId = _exam.Id,
                     QuestionText = QuestionText,
                     Type = QuestionType,
                     Marks = Marks,
-                    OrderIndex = safeOrderIndex,
+                    OrderIndex = maxOrderIndex,
                     ImageUrl = string.IsNullOrWhiteSpace(ImageUrl) ? null : ImageUrl,
                     CreatedAt = DateTime.UtcNow
                 };
