@@ -381,7 +381,7 @@ public partial class QuestionDialogViewModel : ObservableObject
             else
             {
                 var existingQuestions = await _unitOfWork.Questions.FindAsync(q => q.ExamId == _exam.Id);
-                var maxOrderIndex = existingQuestions.Any() ? Math.Max(1, existingQuestions.Max(q => q.OrderIndex) + 1) : 1;
+                var nextOrderIndex = existingQuestions.Any() ? Math.Max(1, existingQuestions.Max(q => q.OrderIndex) + 1) : 1;
 
                 question = new Question
                 {
@@ -389,7 +389,7 @@ public partial class QuestionDialogViewModel : ObservableObject
                     QuestionText = QuestionText,
                     Type = QuestionType,
                     Marks = Marks,
-                    OrderIndex = maxOrderIndex,
+                    OrderIndex = nextOrderIndex,
                     ImageUrl = string.IsNullOrWhiteSpace(ImageUrl) ? null : ImageUrl,
                     CreatedAt = DateTime.UtcNow
                 };
