@@ -189,7 +189,6 @@ public partial class QuestionsManagementViewModel : ObservableObject
                     System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
-        await Task.CompletedTask;
     }
 
     [RelayCommand]
@@ -217,7 +216,6 @@ public partial class QuestionsManagementViewModel : ObservableObject
         {
             _toastService?.ShowError($"Error moving question: {ex.Message}", 5);
         }
-        await Task.CompletedTask;
     }
 
     [RelayCommand]
@@ -245,7 +243,6 @@ public partial class QuestionsManagementViewModel : ObservableObject
         {
             _toastService?.ShowError($"Error moving question: {ex.Message}", 5);
         }
-        await Task.CompletedTask;
     }
 
     [RelayCommand]
