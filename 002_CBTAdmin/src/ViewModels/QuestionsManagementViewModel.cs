@@ -452,8 +452,6 @@ public partial class QuestionsManagementViewModel : ObservableObject
             return null;
         }
 
-        var path = SystemPath.GetDirectoryName(folderDialog.FileName);
-        return path;
-
+        return SystemPath.GetDirectoryName(folderDialog.FileName);
     }
 }
