@@ -615,9 +615,9 @@ public partial class UserManagementViewModel : ObservableObject
 
             await File.WriteAllTextAsync(dialog.FileName, lines.ToString(), System.Text.Encoding.UTF8);
             
-            var app2 = WpfApp.Current as App;
-            var toastService2 = app2?.GetServiceProvider()?.GetService(typeof(IToastService)) as IToastService;
-            toastService2?.ShowSuccess($"Exported {candidatesToExport.Count} candidate(s) successfully.", 3);
+            var app = WpfApp.Current as App;
+            var toastService = app?.GetServiceProvider()?.GetService(typeof(IToastService)) as IToastService;
+            toastService?.ShowSuccess($"Exported {candidatesToExport.Count} candidate(s) successfully.", 3);
             
             MessageBox.Show(
                 $"Successfully exported {candidatesToExport.Count} candidate(s) to:\n{dialog.FileName}",
