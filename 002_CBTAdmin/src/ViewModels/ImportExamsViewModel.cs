@@ -823,7 +823,6 @@ namespace CBT.Admin.ViewModels
             }
 
             var seenQuestions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var uniqueQuestionMap = new Dictionary<string, QuestionImportData>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var question in questions)
             {
@@ -842,7 +841,6 @@ namespace CBT.Admin.ViewModels
                 }
 
                 seenQuestions.Add(normalizedQuestion);
-                uniqueQuestionMap[normalizedQuestion] = question;
                 result.UniqueQuestions.Add(question);
             }
 
@@ -873,13 +871,13 @@ namespace CBT.Admin.ViewModels
             if (string.IsNullOrWhiteSpace(text))
                 return string.Empty;
 
-            var bytes = new System.Text.StringBuilder(text.Length);
+            var builder = new System.Text.StringBuilder(text.Length);
             foreach (var ch in text)
             {
                 if (!char.IsWhiteSpace(ch))
-                    bytes.Append(char.ToUpperInvariant(ch));
+                    builder.Append(char.ToUpperInvariant(ch));
             }
-            return bytes.ToString();
+            return builder.ToString();
         }
 
         private static string Truncate(string? value, int maxLength)
